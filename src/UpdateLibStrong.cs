@@ -103,6 +103,9 @@ namespace Torlalor.UpdateManager.Errors {
         ConnectionToUpdateServerNotFound = 3030,
         ProductFileNotFound = 3031,
         ProductServerNotFound = 3032,
+        GenericProductXmlNotFound = 3033,
+        UpdateBinaryCommandException = 3034,
+        ModelProductsFilterException = 3035,
         ErrorCreatingMutex = 3500,
         ErrorReadingVersion = 3501,
         ErrorReadingSupportFileVersion = 3503,
@@ -267,6 +270,7 @@ namespace Torlalor.UpdateManager.UpdateModel {
     }
     [System.Flags]
     public enum ProductTypes : int {
+        ProductDummy = 0,
         UpdateManager = 1,
         INSITE = 2,
         GenericProduct = 4,

@@ -301,5 +301,179 @@ namespace Torlalor.UpdateManager
         /// The custom time format hhmmss.
         /// </summary>
         public const string CustomTimeFormatHHMMSS = "HH:mm:ss";
+
+        #region Update Sources
+
+        /// <summary>
+        /// The Update Manager server that holds the update definitions (the maker's server).
+        /// </summary>
+        public const string UpdateManagerUrl = "https://updatemanager.torlalor.com/updates/";
+
+        /// <summary>
+        /// The name of the update definitions file.
+        /// </summary>
+        public const string DefinitionsFileName = "UpdateDefinitions.xml";
+
+        /// <summary>
+        /// The name of the product definitions file.
+        /// </summary>
+        public const string ProductDefinitionsFileName = "ProductDefinitions.xml";
+
+        /// <summary>
+        /// The folder of a CD that holds the update files.
+        /// </summary>
+        public const string DefaultMasterFileDir = @"Updates\";
+
+        /// <summary>
+        /// The decryption DLL, relative to the program files folder.
+        /// </summary>
+        public const string CDDecryptDLLRelativePath = @"Torlalor Inc\UpdateManager\CDDecrypt.dll";
+
+        /// <summary>
+        /// The settings file that holds the definition codes.
+        /// </summary>
+        public const string DefCodeFile = "DefCode.xml";
+
+        /// <summary>
+        /// The logger settings file.
+        /// </summary>
+        public static string SettingsFilePath => Path.Combine(SettingsFolder, "LoggerSettings.xml");
+
+        #endregion
+
+        #region Definition Code File
+
+        public const string ProductDefinitionCode = "ProductDefinitionCode";
+        public const string NeedCheckDefinitionCode = "NeedCheckDefinitionCode";
+
+        #endregion
+
+        #region Product Definitions Xml
+
+        public const string ProductDefinitionsElement = "ProductDefinitions";
+        public const string DefinitionCodeAttribute = "definitionCode";
+        public const string DefinitionCodeExpiryDateAttribute = "expiryDate";
+        public const string ProductElement = "Product";
+        public const string ProductAttribute = "product";
+        public const string ProductIDAttribute = "id";
+        public const string UpdateElement = "Update";
+        public const string Language = "lang";
+        public const string ShowError = "showError";
+        public const string ShowHistoryInService = "ShowHistory";
+        public const string ProductRegistrationInformation = "ProductRegistrationInformation";
+        public const string ProgramRunningIndentifiers = "ProgramRunningIdentifiers";
+        public const string ProductRegistryPath = "ProductRegistryPath";
+        public const string ProductRegistryKeyPath = "KeyPath";
+        public const string ProductPathKeyName = "ProductPathKeyName";
+        public const string RegistryExtensions = "RegistryExtensions";
+        public const string ExtensionKeyName = "Extension";
+        public const string ExecutableName = "ExecutableName";
+        public const string ProductVersionDetection = "ProductVersionDetection";
+        public const string EnvironmentVariable = "EnvironmentVariable";
+        public const string RelativeFilePath = "RelativeFilePath";
+
+        #endregion
+
+        #region Update Xml
+
+        public const string PackageNode = "Package";
+        public const string UpdateNode = "Update";
+        public const string TypeAttribute = "type";
+        public const string UpdateItemNode = "UpdateItem";
+        public const string UpdateIDAttribute = "id";
+        public const string CurrentProductVersionNode = "CurrentProductVersion";
+        public const string TargetProductVersionNode = "TargetProductVersion";
+        public const string ProductSubVersionNode = "ProductSubVersion";
+        public const string NameNode = "Name";
+        public const string IsFreshInstallationSupportedNode = "IsFreshInstallationSupported";
+        public const string IsPrerequisiteNode = "IsPrerequisite";
+        public const string RestartRequiredNode = "RestartRequired";
+        public const string DescriptionNode = "Description";
+        public const string UpdateTypeNode = "UpdateType";
+        public const string OSCompatibilityNode = "OSCompatibility";
+        public const string ExecutableUpdateNode = "InstallArguments";
+        public const string FilesNode = "Files";
+        public const string FileItem = "File";
+        public const string ZipFileItem = "ZipFile";
+        public const string AdditionalFileItem = "AdditionalFile";
+        public const string ZipPrimaryFile = "ZipPrimaryFile";
+        public const string FileAttribute = "file";
+        public const string Password = "password";
+        public const string MD5HashNode = "MD5Hash";
+        public const string SHA1HashNode = "SHA1Hash";
+        public const string SHA2HashNode = "SHA2Hash";
+        public const string SizeNode = "Size";
+        public const string LocationNode = "Location";
+        public const string RelativeFilePathNode = "RelativeFilePath";
+        public const string PrerequisitesNode = "Prerequisites";
+        public const string UpdateIDNode = "UpdateID";
+        public const string NameAttribute = "name";
+        public const string PushInformationNode = "PushInformation";
+        public const string PushOnlyAttribute = "pushOnly";
+        public const string ActiveDate = "activeDate";
+        public const string PostponeLimit = "PostponeLimit";
+        public const string NotifyUser = "NotifyUser";
+        public const string CompletelySilent = "CompletelySilent";
+        public const string ForceAfterDate = "ForceAfterDate";
+        public const string TrueValue = "true";
+
+        /// <summary>
+        /// The date format of the dates in the update files.
+        /// </summary>
+        public const string UpdateDateFormat = "yyyy-MM-dd";
+
+        #endregion
+
+        #region Products
+
+        /// <summary>
+        /// The product whose MSI return code 3010 (restart required) counts as success.
+        /// </summary>
+        public const string RStabilizerTrimProductID = "{5F0B1C2A-7D3E-4B6F-9A81-2C4D6E8F0A13}";
+
+        /// <summary>
+        /// The setup log of a product's InstallScript update, in the download folder.
+        /// </summary>
+        public const string ProductSetupLogFilename = @"\ProductSetup.log";
+
+        // INSITE registry values, mutexes and version file
+        public const string RegistryINSITELocation = @"HKEY_LOCAL_MACHINE\SOFTWARE\Torlalor Inc.\INSITE";
+        public const string RegistryINSITELocationName = "InstallPath";
+        public const string RegistryINSITSELocation = @"HKEY_LOCAL_MACHINE\SOFTWARE\Torlalor Inc.\INSITE\Settings";
+        public const string RegistryINSITSELocationName = "Language";
+        public const string GlobalMutexName = @"Global\INSITEApp-5624AF71-EA79-4a02-BAEB-5C7EC0619654";
+        public const string LockMutexName = @"Global\INSITEUpdateLock";
+        public const string MutexName = "INSITEUpdate";
+        public const string VersionXMLTag = "Version";
+        public const string CleanNumberPattern = @"\s";
+
+        #endregion
+
+        #region Log Files
+
+        public const string LogExtensionOne = ".log";
+        public const string LogExtensionTwo = ".old1";
+        public const string LogExtensionThree = ".old2";
+        public const string LogExtensionFour = ".old3";
+        public const string LogPatternOne = "*.log";
+        public const string LogPatternTwo = "*.log.old1";
+        public const string LogPatternThree = "*.log.old2";
+        public const string LogPatternFour = "*.log.old3";
+
+        #endregion
+
+        #region Update Information Json File
+
+        public const string JsonFileNamePrefix = "_UMData_";
+        public const string JsonFileDatePostfix = "yyyyMMdd";
+        public const string JsonFileExtension = ".json";
+        public const string matchingFilename = @"_UMData_\d{8}\.json$";
+        public const string matchingFilenameRx = @"_UMData_\d{8}\.json\.json$";
+        public const string JsonNAVal = "N/A";
+        public const string OS32 = "32-bit";
+        public const string OS64 = "64-bit";
+        public const string DomainVal = TORLALOR_DOMAIN;
+
+        #endregion
     }
 }

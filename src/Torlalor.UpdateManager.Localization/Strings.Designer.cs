@@ -77,6 +77,24 @@ namespace Torlalor.UpdateManager.Localization {
         }
         
         /// <summary>
+        ///   Looks up a localized string similar to Action.
+        /// </summary>
+        public static string Action {
+            get {
+                return ResourceManager.GetString("Action", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Action Type.
+        /// </summary>
+        public static string ActionType {
+            get {
+                return ResourceManager.GetString("ActionType", resourceCulture);
+            }
+        }
+        
+        /// <summary>
         ///   Looks up a localized string similar to Add.
         /// </summary>
         public static string Add {
@@ -239,6 +257,15 @@ namespace Torlalor.UpdateManager.Localization {
         public static string CopyrightText {
             get {
                 return ResourceManager.GetString("CopyrightText", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to The credential could not be written. Error code: {0}.
+        /// </summary>
+        public static string CredentialCouldNotBeWritten {
+            get {
+                return ResourceManager.GetString("CredentialCouldNotBeWritten", resourceCulture);
             }
         }
         
@@ -428,6 +455,15 @@ namespace Torlalor.UpdateManager.Localization {
         public static string EveryLabelText {
             get {
                 return ResourceManager.GetString("EveryLabelText", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Evidence.
+        /// </summary>
+        public static string Evidence {
+            get {
+                return ResourceManager.GetString("Evidence", resourceCulture);
             }
         }
         
@@ -769,6 +805,15 @@ namespace Torlalor.UpdateManager.Localization {
         public static string LessDetailsText {
             get {
                 return ResourceManager.GetString("LessDetailsText", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Level.
+        /// </summary>
+        public static string Level {
+            get {
+                return ResourceManager.GetString("Level", resourceCulture);
             }
         }
         

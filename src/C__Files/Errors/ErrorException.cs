@@ -68,6 +68,17 @@ namespace Torlalor.UpdateManager.Errors
         }
 
         /// <summary>
+        /// Initializes a new instance of the <see cref="ErrorException"/> class with a specified error number and a reference to the inner exception that is the cause of this exception.
+        /// </summary>
+        /// <param name="errorNumber">Integer representing a custom error value.</param>
+        /// <param name="innerException">The exception that is the cause of the current exception.</param>
+        public ErrorException(int errorNumber, Exception innerException)
+            : base(null, innerException)
+        {
+            ErrorNumber = errorNumber;
+        }
+
+        /// <summary>
         /// Initializes a new instance of the <see cref="ErrorException"/> class with a specified enum value.
         /// </summary>
         /// <param name="error">Enum value representing a custom error.</param>
@@ -96,6 +107,17 @@ namespace Torlalor.UpdateManager.Errors
         /// the current exception is raised in a catch block that handles the inner exception</param>
         public ErrorException(Enum error, string message, Exception innerException)
             : base(message, innerException)
+        {
+            ErrorNumber = Convert.ToInt32(error, CultureInfo.InvariantCulture);
+        }
+
+        /// <summary>
+        /// Initializes a new instance of the <see cref="ErrorException"/> class with a specified enum value and a reference to the inner exception that is the cause of this exception.
+        /// </summary>
+        /// <param name="error">Enum value representing a custom error.</param>
+        /// <param name="innerException">The exception that is the cause of the current exception.</param>
+        public ErrorException(Enum error, Exception innerException)
+            : base(null, innerException)
         {
             ErrorNumber = Convert.ToInt32(error, CultureInfo.InvariantCulture);
         }

@@ -47,7 +47,7 @@ namespace Torlalor.UpdateManager.UpdateModel
             base.OnInstalled();
 
             // If the install operation failed and we're supposed to delete the install files after install, clean up.
-            if( ( this.UpdateResult != InstallationResult.Success ) && this.DeleteAfterInstall )
+            if( ( this.UpdateResult != UpdateResult.Success ) && this.DeleteAfterInstall )
             {
                 foreach (FileInformation fileInfo in this.Files)
                 {

@@ -20,6 +20,11 @@ namespace Torlalor.UpdateManager.UpdateModel
     /// </summary>
     internal sealed class INSITEProduct : Product
     {
+        /// <summary>
+        /// The executable of the INSITE product.
+        /// </summary>
+        internal static readonly string INSITEDllName = "INSITE.exe";
+
         private static Mutex globalMutex = null;
         private static Mutex lockMutex = null;
         private static Mutex updateMutex = null;
@@ -390,7 +395,7 @@ namespace Torlalor.UpdateManager.UpdateModel
                 }
                 if ((local) && (global != false) && (eventflag != false))
                 {
-                    Logger logger = Logger.DefaultInstance;
+                    ILogger logger = Logger.DefaultInstance;
                     logger.TryLog(this, LogMessages.GetLogMessage("UpdateMutex Lock Sucessful"));
                     isLocked = true;
                 }
@@ -443,7 +448,7 @@ namespace Torlalor.UpdateManager.UpdateModel
         {
             lock (thisLock)
             {
-                Logger logger = Logger.DefaultInstance;
+                ILogger logger = Logger.DefaultInstance;
                 logger.TryLog(this, LogMessages.GetLogMessage("Releasing mutexes..."));
                 ReleaseUpdateMutex();
                 ReleaseGlobalMutex();
@@ -588,7 +593,7 @@ namespace Torlalor.UpdateManager.UpdateModel
             }
             catch (Exception exception)
             {
-                Logger logger = Logger.DefaultInstance;
+                ILogger logger = Logger.DefaultInstance;
                 logger.TryLog(this, LogMessages.GetLogMessage(@"Reading Version.xml"));
                 logger.TryLog(this, exception);
                 throw new ErrorException(ModelErrors.ParsingINSITEVersionError, exception);

@@ -148,12 +148,12 @@ namespace Torlalor.UpdateManager.UpdateModel
                                 if (!String.IsNullOrEmpty(newUpdate.RelativeFilePath))
                                 {
                                     pFileUpdate.DestinationFilename = Path.GetDirectoryName(GetExecutablePath()) + newUpdate.RelativeFilePath +
-                                                                      ((UpdateFile)(newUpdate.PrimaryFile)).FileName;
+                                                                      ((FileInformation)(newUpdate.PrimaryFile)).FileName;
                                 }
                                 else
                                 {
                                     pFileUpdate.DestinationFilename = Path.GetDirectoryName(GetExecutablePath()) + this.prodRelFilePath +
-                                                                      ((UpdateFile)(newUpdate.PrimaryFile)).FileName;
+                                                                      ((FileInformation)(newUpdate.PrimaryFile)).FileName;
                                 }
                             }
 
@@ -217,12 +217,12 @@ namespace Torlalor.UpdateManager.UpdateModel
                 if (!String.IsNullOrEmpty(update.RelativeFilePath))
                 {
                     targetFilePath = Path.GetDirectoryName(GetExecutablePath()) + update.RelativeFilePath +
-                                                            ((UpdateFile)(update.PrimaryFile)).FileName;
+                                                            ((FileInformation)(update.PrimaryFile)).FileName;
                 }
                 else
                 {
                     targetFilePath = Path.GetDirectoryName(GetExecutablePath()) + this.prodRelFilePath + 
-                                                            ((UpdateFile)(update.PrimaryFile)).FileName;
+                                                            ((FileInformation)(update.PrimaryFile)).FileName;
                 }
 
                 FileInfo installedFile = new FileInfo(targetFilePath);

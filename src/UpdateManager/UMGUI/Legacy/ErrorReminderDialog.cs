@@ -5,8 +5,6 @@ using System.Windows.Forms;
 using Torlalor.UpdateManager.Errors;
 using Torlalor.UpdateManager.Localization;
 using Torlalor.UpdateManager.Utilities;
-using Torlalor.UpdateManager.UpdateServer;
-using Torlalor.UpdateManager.Common;
 
 namespace Torlalor.UpdateManager
 {
@@ -173,7 +171,7 @@ namespace Torlalor.UpdateManager
 
 		private void OnErrorLinkClicked(object sender, LinkLabelLinkClickedEventArgs e)
 		{
-			ErrorDialog dlg = new ErrorDialog( _errorNum, _errorDescription, _details);
+			ErrorDialog dlg = new ErrorDialog( _errorNum, _errorDescription, _details, _icon);
 			dlg.StartPosition = FormStartPosition.CenterScreen;
 
 			dlg.ShowDialog();

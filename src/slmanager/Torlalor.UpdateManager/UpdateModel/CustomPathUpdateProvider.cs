@@ -4,7 +4,7 @@ using System.IO;
 using Torlalor.UpdateManager.Errors;
 using Torlalor.UpdateManager.Utilities;
 using Torlalor.UpdateManager.Unmanaged;
-using static Torlalor.UpdateManager.UpdateModel.UpdateManagerConstants;
+using static Torlalor.UpdateManager.UpdateManagerConstants;
 using Torlalor.UpdateManager.UpdateModel.Xml;
 using Torlalor.UpdateManager.Localization;
 

@@ -6,6 +6,11 @@ namespace Torlalor.UpdateManager.Utilities
 
     public static class LogMessages
     {
+        public const string SupportedVersionFound = "Supported Update Manager version found in the update definitions.";
+        public const string UpdateReminderDialogCompletedLoading = "UpdateReminderDialog completed loading.";
+        public const string ReminderDialogInstallNowClicked = "Reminder dialog: Install now clicked.";
+        public const string ReminderDialogRemindLaterClicked = "Reminder dialog: Remind later clicked.";
+
         private static object syncRoot;
         private static System.Resources.ResourceManager resourceManager;
 
@@ -42,6 +47,11 @@ namespace Torlalor.UpdateManager.Utilities
                     return string.Empty;
                 }
             }
+        }
+
+        public static string GetLogMessage(int key)
+        {
+            return GetLogMessage(key.ToString(System.Globalization.CultureInfo.InvariantCulture));
         }
     }
 }

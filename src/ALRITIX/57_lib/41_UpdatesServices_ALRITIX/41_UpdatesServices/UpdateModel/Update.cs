@@ -291,7 +291,7 @@ namespace Torlalor.UpdateManager.UpdateModel
             // We can delete our downloaded files now
             if (DeleteAfterInstall)
             {
-                if ((UpdateResult == UpdateResult.Successful) || 
+                if ((UpdateResult == UpdateResult.Success) || 
                     (UpdateResult.DigitalSignatureInvalid == UpdateResult))
                 {
                     foreach (FileInformation file in Files)
