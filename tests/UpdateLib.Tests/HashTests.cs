@@ -7,7 +7,7 @@ using Xunit;
 
 namespace UpdateLib.Tests
 {
-    public class HashTests
+    public class HashTests : IClassFixture<SettingsFolderFixture>
     {
         private static string Hex(byte[] hash)
         {

@@ -16,9 +16,11 @@ namespace UpdateLib.Tests
     /// </summary>
     internal static class TestFiles
     {
+        public static readonly string Root = Path.Combine(Path.GetTempPath(), "UpdateLibTests");
+
         public static string NewFolder()
         {
-            string folder = Path.Combine(Path.GetTempPath(), "UpdateLibTests", Guid.NewGuid().ToString("N"));
+            string folder = Path.Combine(Root, Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(folder);
             return folder;
         }
@@ -34,7 +36,7 @@ namespace UpdateLib.Tests
 
     /// <summary>
     /// Opens the logger as the Update Manager programs do, which creates the settings folder,
-    /// and removes what the tests left there.
+    /// and removes what the tests left there and in the temporary folders.
     /// </summary>
     public sealed class SettingsFolderFixture : IDisposable
     {
@@ -51,6 +53,106 @@ namespace UpdateLib.Tests
             if (!existed)
             {
                 Directory.Delete(UpdateManagerConstants.SettingsFolder, true);
+            }
+            if (Directory.Exists(TestFiles.Root))
+            {
+                Directory.Delete(TestFiles.Root, true);
+            }
+        }
+    }
+}
+
+namespace UpdateLib.Tests
+{
+    using System.Threading;
+    using Microsoft.Win32;
+
+    /// <summary>
+    /// Registry keys of installed products, removed again by Dispose.
+    /// </summary>
+    internal sealed class TestRegistryKey : IDisposable
+    {
+        private readonly string path;
+
+        public TestRegistryKey(string path, params string[] nameValuePairs)
+        {
+            this.path = path;
+            using (RegistryKey key = Registry.LocalMachine.CreateSubKey(path))
+            {
+                for (int i = 0; i < nameValuePairs.Length; i += 2)
+                {
+                    key.SetValue(nameValuePairs[i], nameValuePairs[i + 1]);
+                }
+            }
+        }
+
+        public void Dispose()
+        {
+            Registry.LocalMachine.DeleteSubKeyTree(path, false);
+        }
+    }
+
+    /// <summary>
+    /// Runs code on a thread of its own. Mono keeps a named mutex that a thread closed
+    /// without releasing until that thread ends, as another program's mutex would end.
+    /// </summary>
+    internal static class TestThreads
+    {
+        public static T Run<T>(Func<T> action)
+        {
+            T result = default(T);
+            Exception error = null;
+            var thread = new Thread(() =>
+            {
+                try
+                {
+                    result = action();
+                }
+                catch (Exception e)
+                {
+                    error = e;
+                }
+            });
+            thread.Start();
+            thread.Join();
+            if (error != null)
+            {
+                throw new AggregateException(error);
+            }
+            return result;
+        }
+
+        /// <summary>
+        /// Holds the named mutexes on another thread, as a running program does, until disposed.
+        /// </summary>
+        public static IDisposable HoldMutexes(params string[] names)
+        {
+            var release = new ManualResetEvent(false);
+            var held = new ManualResetEvent(false);
+            var thread = new Thread(() =>
+            {
+                var mutexes = names.Select(n => new Mutex(true, n)).ToList();
+                held.Set();
+                release.WaitOne();
+                mutexes.ForEach(m => { m.ReleaseMutex(); m.Close(); });
+            });
+            thread.Start();
+            held.WaitOne();
+            return new Release(() => { release.Set(); thread.Join(); });
+        }
+
+        private sealed class Release : IDisposable
+        {
+            private readonly Action action;
+
+            public Release(Action action)
+            {
+                this.action = action;
+            }
+
+            public void Dispose()
+            {
+                action();
             }
         }
     }

@@ -52,6 +52,7 @@ namespace Torlalor.UpdateManager.UpdateModel.Xml
                         }
                     }
                 }
+                configFile.Close();
             }
 
 

@@ -430,6 +430,8 @@ namespace Torlalor.UpdateManager.UpdateModel
 
                 if (false == retVal)
                 {
+                    CloseMutex();
+                    m_mutexes.Clear();
                     m_bIsLocked = false;
                     return false;
                 }

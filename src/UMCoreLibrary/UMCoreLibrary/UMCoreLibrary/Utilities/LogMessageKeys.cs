@@ -49,9 +49,9 @@ namespace Torlalor.UpdateManager.Utilities
         public const string GetProductDeffinitions = "Product definitions read from the custom path.";
         public const string XMLSignatureValiatonFailed = "XML signature validation failed.";
 
-        // Parts of the paths on a custom path
+        // Parts of the paths on a custom path; the manifest is the update definitions file
         public const string SubManifest = @"\Manifest";
-        public const string ManifestFileName = "UtilityManifest.xml";
+        public const string ManifestFileName = UpdateManagerConstants.DefinitionsFileName;
         public const string SltUtilPath = UpdateManagerConstants.CDDecryptDLLRelativePath;
         public const string BackSlashx2 = @"\\";
     }
