@@ -274,7 +274,7 @@ namespace Torlalor.UpdateManager.UpdateModel
                                     LogMessages.GetLogMessage(LogEventId.TryCountForFileDownLoad) + tryCount);
                                 if (tryCount == 3)
                                 {
-                                    throw innerException;
+                                    throw new WebErrorException(ModelErrors.ErrorCreatingWebResponse, innerException);
                                 }
                             }
                             if (!retry)
