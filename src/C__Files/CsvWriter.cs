@@ -89,7 +89,7 @@ namespace Torlalor.UpdateManager
                             for (int count = 0; count < lines; count++)
                             {
                                 //remove lines from the bottom, after adding the current data at top.
-                                fileLines.RemoveAt(4999);
+                                fileLines.RemoveAt(fileLines.Count - 1);
                             }
                         }
 

@@ -57,6 +57,7 @@ namespace Torlalor.UpdateManager
             this.MinimizeBox = false;
             this.Name = "FileInUseDialog";
             this.ShowInTaskbar = false;
+            this.StartPosition = System.Windows.Forms.FormStartPosition.Manual;
             this.ResumeLayout(false);
         }
     }

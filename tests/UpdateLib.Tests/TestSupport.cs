@@ -157,3 +157,35 @@ namespace UpdateLib.Tests
         }
     }
 }
+
+namespace UpdateLib.Tests
+{
+    using System.Windows.Forms;
+
+    /// <summary>
+    /// Acts on a modal dialog once it is open; the timer ticks in the dialog's message loop.
+    /// </summary>
+    internal static class TestDialogs
+    {
+        public static void WhenShown<T>(Action<T> action) where T : Form
+        {
+            var timer = new Timer { Interval = 50 };
+            timer.Tick += (sender, e) =>
+            {
+                T dialog = Application.OpenForms.OfType<T>().LastOrDefault(f => f.Visible);
+                if (dialog != null)
+                {
+                    timer.Stop();
+                    timer.Dispose();
+                    action(dialog);
+                }
+            };
+            timer.Start();
+        }
+
+        public static T Find<T>(Control parent, string name) where T : Control
+        {
+            return (T)parent.Controls.Find(name, true).Single();
+        }
+    }
+}

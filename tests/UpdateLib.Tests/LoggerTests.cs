@@ -1,0 +1,117 @@
+using System;
+using System.Globalization;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using System.Text;
+using System.Text.RegularExpressions;
+using System.Xml.Serialization;
+using Torlalor.UpdateManager;
+using Torlalor.UpdateManager.Errors;
+using Torlalor.UpdateManager.Utilities;
+using Xunit;
+
+namespace UpdateLib.Tests
+{
+    public class LoggerTests : IDisposable
+    {
+        private readonly bool settingsExisted = Directory.Exists(UpdateManagerConstants.SettingsFolder);
+        private readonly string logName = "LoggerTest" + Guid.NewGuid().ToString("N");
+
+        public void Dispose()
+        {
+            File.Delete(UpdateManagerConstants.SettingsFilePath);
+            foreach (string log in Directory.GetFiles(UpdateManagerConstants.SettingsFolder, logName + "*"))
+            {
+                File.Delete(log);
+            }
+            if (!settingsExisted)
+            {
+                Directory.Delete(UpdateManagerConstants.SettingsFolder, true);
+            }
+        }
+
+        private static string[] DecodedLines(string logFile)
+        {
+            return Encoding.UTF8.GetString(File.ReadAllBytes(logFile)).Split(new[] { '\n' }, StringSplitOptions.RemoveEmptyEntries)
+                .Select(line => Cryption.Crypt(line.TrimEnd('\r'), 13)).ToArray();
+        }
+
+        [Fact]
+        public void Logger_WritesCodedLinesIntoTheSettingsFolderWhileOpen()
+        {
+            var logger = new Logger();
+
+            Assert.False(logger.TryLog(this, "before opening"));
+            logger.OpenLogger(logName);
+            logger.Log(this, "checked {0} products", 3);
+            Assert.True(logger.TryLog(null, new ErrorException(ModelErrors.CDIsNotFound)));
+            logger.CloseLogger();
+            Assert.False(logger.TryLog(this, "after closing"));
+
+            string logFile = Path.Combine(UpdateManagerConstants.SettingsFolder, logName + ".log");
+            Assert.Equal(logName + ".log", logger.LogFilename);
+            string[] lines = DecodedLines(logFile);
+            Assert.Contains("* SOFTWARE UPDATE MANAGER - DEBUG LOG", lines);
+            Assert.Contains(lines, l => Regex.IsMatch(l, @"^\d{4}-\d\d-\d\d \d\d:\d\d:\d\d\.\d{3}::LoggerTests::checked 3 products$"));
+            Assert.Contains(lines, l => l.Contains("::No Sender Specified::Error Number: 3023"));
+            Assert.DoesNotContain(lines, l => l.Contains("before opening") || l.Contains("after closing"));
+        }
+
+        [Fact]
+        public void Logger_ObeysTheLoggerSettingsFile()
+        {
+            Directory.CreateDirectory(UpdateManagerConstants.SettingsFolder);
+            using (var settings = File.Create(UpdateManagerConstants.SettingsFilePath))
+            {
+                new XmlSerializer(typeof(LoggerSettings)).Serialize(settings, new LoggerSettings { LogToFile = true, TimeStampedFileName = true });
+            }
+            var logger = new Logger();
+
+            logger.OpenLogger(logName);
+            logger.Log(this, "stamped");
+            logger.CloseLogger();
+
+            string expected = logName + "." + DateTime.Now.ToString("yyyy_MM_dd", CultureInfo.InvariantCulture) + ".log";
+            Assert.Equal(expected, logger.LogFilename);
+            Assert.Contains(DecodedLines(Path.Combine(UpdateManagerConstants.SettingsFolder, expected)), l => l.EndsWith("::stamped"));
+        }
+
+        [Fact]
+        public void GetLogMessage_GivesTheTextOfAKey()
+        {
+            Assert.Equal("Update definitions received.", LogMessages.GetLogMessage(LogEventId.UpdateListReceieveSuccess));
+            Assert.Equal("The zip package to extract does not exist.", LogMessages.GetLogMessage(135));
+        }
+
+        [Fact]
+        public void LocaleManager_PersistsTheCultureAndGivesErrorTexts()
+        {
+            FieldInfo cached = typeof(LocaleManager).GetField("currentCulture", BindingFlags.NonPublic | BindingFlags.Static);
+            string written = UpdateManagerConstants.ApplicationBase + @"\Culture.xml";
+            // The file is read through a URL, in which '\' separates folders (under Mono too).
+            string read = new Uri(written).LocalPath;
+            try
+            {
+                LocaleManager.CurrentCulture = new CultureInfo("de-DE");
+                Assert.Equal("<Culture>de</Culture>", File.ReadAllText(written));
+                if (read != written)
+                {
+                    File.Copy(written, read, true);
+                }
+                cached.SetValue(null, null);
+
+                Assert.Equal("de", LocaleManager.CurrentCulture.Name);
+            }
+            finally
+            {
+                cached.SetValue(null, null);
+                File.Delete(written);
+                File.Delete(read);
+            }
+            Assert.Equal("No CD with updates was found.", LocaleManager.GetErrorDescription(ModelErrors.CDIsNotFound));
+            Assert.StartsWith("Insert the update CD", LocaleManager.GetErrorDetails(3023));
+            Assert.Equal("The update service is not running.", LocaleManager.GetErrorDescription(5000));
+        }
+    }
+}
