@@ -97,6 +97,7 @@ namespace Xceed.Zip
         public void CopyFilesTo(FileSystemEvents events, string filter, DiskFolder destinationFolder, bool recursive, bool replaceExistingFiles)
         {
             Regex nameFilter = new Regex("^" + Regex.Escape(filter).Replace(@"\*", ".*").Replace(@"\?", ".") + "$", RegexOptions.IgnoreCase);
+            ExtractExistingFileAction action = replaceExistingFiles ? ExtractExistingFileAction.OverwriteSilently : ExtractExistingFileAction.DoNotOverwrite;
             using (ZipFile zip = ZipFile.Read(zipFile.FullName))
             {
                 foreach (ZipEntry entry in zip)
@@ -106,7 +107,6 @@ namespace Xceed.Zip
                     {
                         continue;
                     }
-                    ExtractExistingFileAction action = replaceExistingFiles ? ExtractExistingFileAction.OverwriteSilently : ExtractExistingFileAction.DoNotOverwrite;
                     if (string.IsNullOrEmpty(DefaultDecryptionPassword))
                     {
                         entry.Extract(destinationFolder.FullName, action);

@@ -36,7 +36,7 @@ namespace UpdateLib.Tests
 
         private void Serve(string path, string text, bool coded = true)
         {
-            server.Files[path] = Encoding.UTF8.GetBytes(text).Select(b => coded ? (byte)(b ^ 13) : b).ToArray();
+            server.Files[path] = coded ? TestFiles.Coded(text) : Encoding.UTF8.GetBytes(text);
         }
 
         private void ServeDefinitions(string productDefinitions)

@@ -89,16 +89,12 @@ namespace UpdateLib.Tests
         {
             FieldInfo cached = typeof(LocaleManager).GetField("currentCulture", BindingFlags.NonPublic | BindingFlags.Static);
             string written = UpdateManagerConstants.ApplicationBase + @"\Culture.xml";
-            // The file is read through a URL, in which '\' separates folders (under Mono too).
-            string read = new Uri(written).LocalPath;
+            string read = written;
             try
             {
                 LocaleManager.CurrentCulture = new CultureInfo("de-DE");
                 Assert.Equal("<Culture>de</Culture>", File.ReadAllText(written));
-                if (read != written)
-                {
-                    File.Copy(written, read, true);
-                }
+                read = TestFiles.CopyToUrlPath(written);
                 cached.SetValue(null, null);
 
                 Assert.Equal("de", LocaleManager.CurrentCulture.Name);

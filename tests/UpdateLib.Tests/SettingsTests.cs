@@ -101,8 +101,7 @@ namespace UpdateLib.Tests
                 Directory.CreateDirectory(Path.Combine(converter.Folder, version));
                 File.WriteAllText(userConfig, "<configuration><userSettings><Settings><setting name=\"Source\"><value>" + version + "</value></setting>" +
                     "<setting name=\"Proxy\"><value>none</value></setting></Settings></userSettings></configuration>");
-                // XmlDocument.Load reads the file through a URL, in which '\' separates folders.
-                File.Copy(userConfig, new Uri(userConfig).LocalPath, true);
+                TestFiles.CopyToUrlPath(userConfig);
             }
 
             converter.ConvertSettings();

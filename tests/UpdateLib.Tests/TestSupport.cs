@@ -26,11 +26,31 @@ namespace UpdateLib.Tests
         }
 
         /// <summary>
-        /// Writes a file coded byte-wise with XOR 13, as FileDecrypt reads it.
+        /// The text coded byte-wise with XOR 13, as FileDecrypt reads it.
         /// </summary>
+        public static byte[] Coded(string text)
+        {
+            return Encoding.UTF8.GetBytes(text).Select(b => (byte)(b ^ 13)).ToArray();
+        }
+
         public static void WriteCoded(string path, string text)
         {
-            File.WriteAllBytes(path, Encoding.UTF8.GetBytes(text).Select(b => (byte)(b ^ 13)).ToArray());
+            File.WriteAllBytes(path, Coded(text));
+        }
+
+        /// <summary>
+        /// Copies a file whose path the code joins with '\' to where a reader that takes the
+        /// path as a URL opens it ('\' separates folders in a URL, under Mono too).
+        /// </summary>
+        /// <returns>The path the URL reader opens.</returns>
+        public static string CopyToUrlPath(string path)
+        {
+            string urlPath = new Uri(path).LocalPath;
+            if (urlPath != path)
+            {
+                File.Copy(path, urlPath, true);
+            }
+            return urlPath;
         }
     }
 
