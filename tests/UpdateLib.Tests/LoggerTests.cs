@@ -15,20 +15,20 @@ namespace UpdateLib.Tests
 {
     public class LoggerTests : IDisposable
     {
-        private readonly bool settingsExisted = Directory.Exists(UpdateManagerConstants.SettingsFolder);
+        private readonly string missingSettingsFolder = TestFiles.MissingSettingsFolder();
         private readonly string logName = "LoggerTest" + Guid.NewGuid().ToString("N");
 
         public void Dispose()
         {
-            File.Delete(UpdateManagerConstants.SettingsFilePath);
-            foreach (string log in Directory.GetFiles(UpdateManagerConstants.SettingsFolder, logName + "*"))
+            if (missingSettingsFolder == null)
             {
-                File.Delete(log);
+                File.Delete(UpdateManagerConstants.SettingsFilePath);
+                foreach (string log in Directory.GetFiles(UpdateManagerConstants.SettingsFolder, logName + "*"))
+                {
+                    File.Delete(log);
+                }
             }
-            if (!settingsExisted)
-            {
-                Directory.Delete(UpdateManagerConstants.SettingsFolder, true);
-            }
+            TestFiles.DeleteCreatedFolder(missingSettingsFolder);
         }
 
         private static string[] DecodedLines(string logFile)

@@ -52,6 +52,30 @@ namespace UpdateLib.Tests
             }
             return urlPath;
         }
+
+        /// <summary>
+        /// The outermost folder of the settings folder's path that does not exist yet, or null.
+        /// </summary>
+        public static string MissingSettingsFolder()
+        {
+            string missing = null;
+            for (var folder = new DirectoryInfo(UpdateManagerConstants.SettingsFolder); folder != null && !folder.Exists; folder = folder.Parent)
+            {
+                missing = folder.FullName;
+            }
+            return missing;
+        }
+
+        /// <summary>
+        /// Deletes the folder that MissingSettingsFolder named, once the tests created it.
+        /// </summary>
+        public static void DeleteCreatedFolder(string missing)
+        {
+            if (missing != null && Directory.Exists(missing))
+            {
+                Directory.Delete(missing, true);
+            }
+        }
     }
 
     /// <summary>
@@ -60,7 +84,7 @@ namespace UpdateLib.Tests
     /// </summary>
     public sealed class SettingsFolderFixture : IDisposable
     {
-        private readonly bool existed = Directory.Exists(UpdateManagerConstants.SettingsFolder);
+        private readonly string missing = TestFiles.MissingSettingsFolder();
 
         public SettingsFolderFixture()
         {
@@ -70,10 +94,7 @@ namespace UpdateLib.Tests
         public void Dispose()
         {
             Logger.DefaultInstance.CloseLogger();
-            if (!existed)
-            {
-                Directory.Delete(UpdateManagerConstants.SettingsFolder, true);
-            }
+            TestFiles.DeleteCreatedFolder(missing);
             if (Directory.Exists(TestFiles.Root))
             {
                 Directory.Delete(TestFiles.Root, true);
