@@ -15,20 +15,12 @@ namespace UpdateLib.Tests
 {
     public class LoggerTests : IDisposable
     {
-        private readonly string missingSettingsFolder = TestFiles.MissingSettingsFolder();
+        private readonly string missingSettingsFolder = TestFiles.SetSettingsFolderAside();
         private readonly string logName = "LoggerTest" + Guid.NewGuid().ToString("N");
 
         public void Dispose()
         {
-            if (missingSettingsFolder == null)
-            {
-                File.Delete(UpdateManagerConstants.SettingsFilePath);
-                foreach (string log in Directory.GetFiles(UpdateManagerConstants.SettingsFolder, logName + "*"))
-                {
-                    File.Delete(log);
-                }
-            }
-            TestFiles.DeleteCreatedFolder(missingSettingsFolder);
+            TestFiles.RestoreSettingsFolder(missingSettingsFolder);
         }
 
         private static string[] DecodedLines(string logFile)

@@ -53,11 +53,18 @@ namespace UpdateLib.Tests
             return urlPath;
         }
 
+        private static string AsideSettingsFolder => UpdateManagerConstants.SettingsFolder + ".UpdateLibTests";
+
         /// <summary>
-        /// The outermost folder of the settings folder's path that does not exist yet, or null.
+        /// Sets an existing settings folder aside, so that the tests start as on a fresh machine.
         /// </summary>
-        public static string MissingSettingsFolder()
+        /// <returns>The outermost folder of the settings folder's path that does not exist now.</returns>
+        public static string SetSettingsFolderAside()
         {
+            if (Directory.Exists(UpdateManagerConstants.SettingsFolder))
+            {
+                Directory.Move(UpdateManagerConstants.SettingsFolder, AsideSettingsFolder);
+            }
             string missing = null;
             for (var folder = new DirectoryInfo(UpdateManagerConstants.SettingsFolder); folder != null && !folder.Exists; folder = folder.Parent)
             {
@@ -67,13 +74,18 @@ namespace UpdateLib.Tests
         }
 
         /// <summary>
-        /// Deletes the folder that MissingSettingsFolder named, once the tests created it.
+        /// Deletes the folder that SetSettingsFolderAside named, once the tests created it,
+        /// and puts the settings folder that was set aside back.
         /// </summary>
-        public static void DeleteCreatedFolder(string missing)
+        public static void RestoreSettingsFolder(string missing)
         {
             if (missing != null && Directory.Exists(missing))
             {
                 Directory.Delete(missing, true);
+            }
+            if (Directory.Exists(AsideSettingsFolder))
+            {
+                Directory.Move(AsideSettingsFolder, UpdateManagerConstants.SettingsFolder);
             }
         }
     }
@@ -84,7 +96,7 @@ namespace UpdateLib.Tests
     /// </summary>
     public sealed class SettingsFolderFixture : IDisposable
     {
-        private readonly string missing = TestFiles.MissingSettingsFolder();
+        private readonly string missing = TestFiles.SetSettingsFolderAside();
 
         public SettingsFolderFixture()
         {
@@ -94,7 +106,7 @@ namespace UpdateLib.Tests
         public void Dispose()
         {
             Logger.DefaultInstance.CloseLogger();
-            TestFiles.DeleteCreatedFolder(missing);
+            TestFiles.RestoreSettingsFolder(missing);
             if (Directory.Exists(TestFiles.Root))
             {
                 Directory.Delete(TestFiles.Root, true);
