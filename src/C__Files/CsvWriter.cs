@@ -304,6 +304,7 @@ namespace Torlalor.UpdateManager
                     if (lines != null)
                     {
                         // adding values
+                        lines.Add(formattedDate);
                         lines.Add(productName);
 
                         // only for update manager, version to be installed & current version are same. for other products they are different.
@@ -316,7 +317,6 @@ namespace Torlalor.UpdateManager
                         {
                             lines.Add(update.VersionToBeInstalled);
                         }
-                        lines.Add(formattedDate);
                         lines.Add(result);
                         lines.Add(action);
                         lines.Add(location);

@@ -256,26 +256,26 @@ const char *displayMD5(const uint16_t *fileName)
 
 /* ---- Advapi32: registry ---- */
 
-uint32_t RegOpenKeyEx(uintptr_t key, const char *subKey, uint32_t options, int access, int *result)
+uint32_t RegOpenKeyEx(uintptr_t key, const char *subKey, uint32_t options, int access, uintptr_t *result)
 {
     (void)key; (void)subKey; (void)options; (void)access;
     *result = 0;
     return ERROR_FILE_NOT_FOUND;
 }
 
-uint32_t RegCloseKey(int key)
+uint32_t RegCloseKey(uintptr_t key)
 {
     (void)key;
     return 0;
 }
 
-int RegQueryValueEx(int key, const char *valueName, int reserved, uint32_t *type, char *data, uint32_t *dataSize)
+int RegQueryValueEx(uintptr_t key, const char *valueName, int reserved, uint32_t *type, char *data, uint32_t *dataSize)
 {
     (void)key; (void)valueName; (void)reserved; (void)type; (void)data; (void)dataSize;
     return ERROR_FILE_NOT_FOUND;
 }
 
-int RegEnumValue(int key, int index, const char *valueName, uint32_t *valueNameSize, int reserved,
+int RegEnumValue(uintptr_t key, int index, char *valueName, uint32_t *valueNameSize, int reserved,
                  uint32_t *type, char *data, uint32_t *dataSize)
 {
     (void)key; (void)index; (void)valueName; (void)valueNameSize; (void)reserved; (void)type; (void)data; (void)dataSize;

@@ -43,10 +43,8 @@ namespace UpdateLib.Tests
             string[] lines = File.ReadAllLines(history, Windows1252);
             Assert.Equal(3, lines.Length);
             Assert.StartsWith("Date," + Strings.ProductName + "," + Strings.Level + "," + Strings.Action + "," + Strings.ActionType + "," + Strings.Evidence + ",OS,Locale", lines[0]);
-            Assert.StartsWith("Second,5.3,", lines[1]);
-            Assert.Contains(",Failure,Silent Update,Alternate Location,", lines[1]);
-            Assert.StartsWith("\"First, with comma\",5.3,", lines[2]);
-            Assert.Contains(",Success,Update,Alternate Location,", lines[2]);
+            Assert.Matches(@"^\d\d/\d\d/\d{4} \d\d:\d\d:\d\d,Second,5\.3,Failure,Silent Update,Alternate Location,", lines[1]);
+            Assert.Matches(@"^\d\d/\d\d/\d{4} \d\d:\d\d:\d\d,""First, with comma"",5\.3,Success,Update,Alternate Location,", lines[2]);
         }
 
         [Fact]
@@ -58,7 +56,7 @@ namespace UpdateLib.Tests
 
             string[] lines = File.ReadAllLines(history, Windows1252);
             Assert.Equal(5001, lines.Length);
-            Assert.StartsWith("Newest,", lines[1]);
+            Assert.Equal("Newest", lines[1].Split(',')[1]);
             Assert.Equal("row4999", lines[5000]);
         }
 
@@ -91,7 +89,7 @@ namespace UpdateLib.Tests
 
             Assert.Equal(Strings.InstallationHistoryFileIsInUse, message);
             Assert.False(writer.IsFileInUse(history));
-            Assert.StartsWith("Patch,", File.ReadAllLines(history, Windows1252)[1]);
+            Assert.Equal("Patch", File.ReadAllLines(history, Windows1252)[1].Split(',')[1]);
         }
 
         [Fact]
@@ -113,6 +111,21 @@ namespace UpdateLib.Tests
             Assert.Equal(new[] { "Patch 1", "Patch 2" }, data.JSonUpdateInfo.Select(i => i.UpdateName));
             Assert.Equal("CD", data.JSonUpdateInfo[1].Source);
             Assert.Equal(2, data.JSonUpdateInfo[0].InstallationStatus);
+
+            // A file kept from an earlier write is merged into the new file, and deleted only once that is written.
+            string kept = Path.Combine(UpdateManagerConstants.DownloadDirectory, "_UMData_20200101.json.json");
+            File.Move(file, kept);
+            Directory.CreateDirectory(file);
+            Directory.CreateDirectory(file + ".json");
+            writer.WriteInfo("Patch 3", "Viewer", "5.5", 1, 0, "Manual", "2026-12-12", "CD");
+            Assert.True(File.Exists(kept));
+            Assert.Contains(TestFiles.DecodedLogLines(Path.Combine(UpdateManagerConstants.SettingsFolder, "UpdateLibTests.log")), l => l.Contains("::JSONWriter::System."));
+            Directory.Delete(file);
+            Directory.Delete(file + ".json");
+            writer.WriteInfo("Patch 3", "Viewer", "5.5", 1, 0, "Manual", "2026-12-12", "CD");
+            Assert.False(File.Exists(kept));
+            data = new JavaScriptSerializer().Deserialize<JSonData>(File.ReadAllText(file));
+            Assert.Equal(new[] { "Patch 1", "Patch 2", "Patch 3" }, data.JSonUpdateInfo.Select(i => i.UpdateName));
         }
     }
 }

@@ -135,13 +135,16 @@ namespace UpdateLib.Tests
             File.WriteAllText(log, "[InstallShield Silent]\r\n[ResponseResult]\r\nResultCode=-3\r\n");
             var update = new InstallScriptUpdate { SetupLogFilename = log, UpdateResult = UpdateResult.ExecutionCompleted, DeleteAfterInstall = false };
             var missingLog = new InstallScriptUpdate { SetupLogFilename = log, UpdateResult = UpdateResult.ExecutionCompleted };
+            var noLog = new InstallScriptUpdate { UpdateResult = UpdateResult.ExecutionCompleted, DeleteAfterInstall = false };
 
             update.OnInstalled();
             var error = Assert.Throws<ErrorException>(() => missingLog.OnInstalled());
+            noLog.OnInstalled();
 
             Assert.Equal(UpdateResult.RequiredDataNotFound, update.UpdateResult);
             Assert.False(File.Exists(log));
             Assert.Equal((int)ModelErrors.ParsingSetupLogFileFailed, error.ErrorNumber);
+            Assert.Equal(UpdateResult.ExecutionCompleted, noLog.UpdateResult);
         }
 
         [Fact]
@@ -169,6 +172,7 @@ namespace UpdateLib.Tests
             Assert.True(update.TargetProductUpdateApplies(targets, "4.1.7.3"));
             Assert.False(update.TargetProductUpdateApplies(targets, "3.3.0.0"));
             Assert.False(update.TargetProductUpdateApplies(targets, "4.2.0.0"));
+            Assert.False(update.TargetProductUpdateApplies("12.0.0.0", "2.0.0.0"));
         }
 
         [Fact]

@@ -1,9 +1,7 @@
 using System;
 using System.Globalization;
 using System.IO;
-using System.Linq;
 using System.Reflection;
-using System.Text;
 using System.Text.RegularExpressions;
 using System.Xml.Serialization;
 using Torlalor.UpdateManager;
@@ -23,12 +21,6 @@ namespace UpdateLib.Tests
             TestFiles.RestoreSettingsFolder(missingSettingsFolder);
         }
 
-        private static string[] DecodedLines(string logFile)
-        {
-            return Encoding.UTF8.GetString(File.ReadAllBytes(logFile)).Split(new[] { '\n' }, StringSplitOptions.RemoveEmptyEntries)
-                .Select(line => Cryption.Crypt(line.TrimEnd('\r'), 13)).ToArray();
-        }
-
         [Fact]
         public void Logger_WritesCodedLinesIntoTheSettingsFolderWhileOpen()
         {
@@ -43,7 +35,7 @@ namespace UpdateLib.Tests
 
             string logFile = Path.Combine(UpdateManagerConstants.SettingsFolder, logName + ".log");
             Assert.Equal(logName + ".log", logger.LogFilename);
-            string[] lines = DecodedLines(logFile);
+            string[] lines = TestFiles.DecodedLogLines(logFile);
             Assert.Contains("* SOFTWARE UPDATE MANAGER - DEBUG LOG", lines);
             Assert.Contains(lines, l => Regex.IsMatch(l, @"^\d{4}-\d\d-\d\d \d\d:\d\d:\d\d\.\d{3}::LoggerTests::checked 3 products$"));
             Assert.Contains(lines, l => l.Contains("::No Sender Specified::Error Number: 3023"));
@@ -66,7 +58,7 @@ namespace UpdateLib.Tests
 
             string expected = logName + "." + DateTime.Now.ToString("yyyy_MM_dd", CultureInfo.InvariantCulture) + ".log";
             Assert.Equal(expected, logger.LogFilename);
-            Assert.Contains(DecodedLines(Path.Combine(UpdateManagerConstants.SettingsFolder, expected)), l => l.EndsWith("::stamped"));
+            Assert.Contains(TestFiles.DecodedLogLines(Path.Combine(UpdateManagerConstants.SettingsFolder, expected)), l => l.EndsWith("::stamped"));
         }
 
         [Fact]

@@ -4,6 +4,7 @@ using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Reflection;
+using System.Threading;
 using Torlalor.UpdateManager;
 using Torlalor.UpdateManager.Errors;
 using Torlalor.UpdateManager.Localization;
@@ -63,6 +64,7 @@ namespace UpdateLib.Tests
         public void GenericProduct_BuildUpdateList_MakesMsiAndInstallScriptUpdatesWithTheirArguments()
         {
             var msi = new ExecutableUpdate(ViewerUpdate("5.3")) { Type = UpdateType.MsiBasedUpdate, InstallArguments = "/i \"%LOCALFOLDER%viewer.msi\"", LocalDirectory = "/dl/" };
+            msi.PushInformation = new PushInformation { CompletelySilent = true, PushOnly = true, ActiveDate = new DateTime(2026, 1, 2) };
             var script = new ExecutableUpdate(ViewerUpdate("5.4")) { Type = UpdateType.InstallScriptUpdate, InstallArguments = "/s /f2\"%SETUPLOG%\"" };
             var old = new ExecutableUpdate(ViewerUpdate("5.0")) { Type = UpdateType.MsiBasedUpdate };
 
@@ -76,6 +78,9 @@ namespace UpdateLib.Tests
             var msiUpdate = Assert.IsType<MsiUpdate>(list[0]);
             Assert.Equal("/i \"/dl/viewer.msi\"", msiUpdate.InstallArguments);
             Assert.True(msiUpdate.IsInstallForAllUsers);
+            Assert.Equal(msi.PushInformation, msiUpdate.PushInformation);
+            Assert.True(msiUpdate.PushInformation.PushOnly);
+            Assert.Equal(new DateTime(2026, 1, 2), msiUpdate.PushInformation.ActiveDate);
             var scriptUpdate = Assert.IsType<InstallScriptUpdate>(list[1]);
             string setupLog = UpdateManagerConstants.DownloadDirectory + UpdateManagerConstants.ProductSetupLogFilename;
             Assert.Equal(setupLog, scriptUpdate.SetupLogFilename);
@@ -93,12 +98,12 @@ namespace UpdateLib.Tests
             try
             {
                 GenericProduct product = Viewer("<ProductVersionDetection>2</ProductVersionDetection>\n<EnvironmentVariable>2</EnvironmentVariable>\n<RelativeFilePath>TorlalorTest/ETS/Viewer.exe</RelativeFilePath>");
-                Update changed = NewFileUpdate("new.bin", 5, "ABC"), same = NewFileUpdate("same.bin", 5, HashOf("12345"));
+                Update changed = NewFileUpdate("new.bin", 5, "ABC"), same = NewFileUpdate("same.bin", 5, HashOf("12345")), patched = NewFileUpdate("same.bin", 5, HashOf("54321"));
 
                 Assert.True(product.IsInstalled());
                 Assert.Equal(FileVersionInfo.GetVersionInfo(executable).ProductVersion, product.GetInstalledVersion());
-                var fileUpdate = Assert.IsType<FileUpdate>(Assert.Single(product.BuildUpdateList(new[] { changed, same }, UpdateLocation.Other)));
-                Assert.Equal(Path.Combine(root, "ETS") + "/plugins/new.bin", fileUpdate.DestinationFilename);
+                Assert.Equal(new[] { changed, patched }, product.BuildUpdateList(new[] { changed, same, patched }, UpdateLocation.Other));
+                Assert.Equal(Path.Combine(root, "ETS") + "/plugins/new.bin", ((FileUpdate)changed).DestinationFilename);
             }
             finally
             {
@@ -128,7 +133,14 @@ namespace UpdateLib.Tests
                 Assert.True(TestThreads.Run(() => product.Running));
                 Assert.False(TestThreads.Run(() => product.Lock()));
             }
-            Assert.True(TestThreads.Run(() => { bool locked = product.Lock(); product.Unlock(); return locked; }));
+            Assert.False(TestThreads.Run(() => product.Running));
+            Assert.True(TestThreads.Run(() =>
+            {
+                bool locked = product.Lock();
+                bool seen = TestThreads.Run(() => RegistryViewer(mutex).Running);
+                product.Unlock();
+                return locked && seen;
+            }));
             Assert.False(TestThreads.Run(() => RegistryViewer(mutex).Running));
         }
 
@@ -221,19 +233,31 @@ namespace UpdateLib.Tests
             var fis = new MetadataFileUpdate(INSITEUpdate(UpdateType.FISType)) { Name = "fis.dat", CreatedDate = new DateTime(2099, 1, 1) };
             fis.PrimaryFile = new FileInformation { FileName = "fis.dat" };
             var script = new ExecutableUpdate(INSITEUpdate(UpdateType.InstallScriptUpdate, "8.1.*")) { InstallArguments = "/l%LANGUAGE% /f2%SETUPLOG%" };
+            var patched = new FileUpdate(INSITEUpdate(UpdateType.FileUpdateType)) { PrimaryFile = new FileInformation { FileName = "patched.dat", Size = 5, MD5Hash = HashOf("12345") } };
 
             List<Update> list;
-            string installedFile;
+            string installedFile, patchedFile;
             using (INSITEInstall install = new INSITEInstall(INSITEVersion))
             {
                 installedFile = install.Folder + @"\fis.dat";
+                patchedFile = Path.GetDirectoryName(install.Folder) + @"\patched.dat";
                 File.WriteAllText(installedFile, "old");
-                list = new INSITEProduct().BuildUpdateList(new Update[] { marketing, fis, script }, UpdateLocation.Internet).ToList();
+                File.WriteAllText(patchedFile, "54321");
+                try
+                {
+                    list = new INSITEProduct().BuildUpdateList(new Update[] { marketing, fis, script, patched }, UpdateLocation.Internet).ToList();
+                }
+                finally
+                {
+                    File.Delete(patchedFile);
+                }
             }
 
             var scriptUpdate = Assert.IsType<InstallScriptUpdate>(list[0]);
             Assert.Equal("/l1033 /f2" + UpdateManagerConstants.DownloadDirectory + "Setup.log", scriptUpdate.InstallArguments);
-            var group = Assert.IsType<ParentUpdate>(list[1]);
+            Assert.Same(patched, list[1]);
+            Assert.Equal(patchedFile, patched.DestinationFilename);
+            var group = Assert.IsType<ParentUpdate>(list[2]);
             Assert.Equal(UpdateType.GroupType, group.Type);
             Assert.Equal(Strings.INSITEFISFilesTitle, group.Name);
             Assert.Equal(UpdateManagerConstants.INSITEProductID, group.ProductId);
@@ -293,6 +317,7 @@ namespace UpdateLib.Tests
                 product.Unlock();
                 return locked;
             }));
+            Assert.True(TestThreads.Run(() => { Mutex.OpenExisting(UpdateManagerConstants.UpdateManagerMutexString).Close(); product.Unlock(); return true; }));
         }
 
         [Fact]

@@ -53,6 +53,19 @@ namespace UpdateLib.Tests
             return urlPath;
         }
 
+        /// <summary>
+        /// The lines of a log file, which the logger codes with XOR 13; the logger may still have it open.
+        /// </summary>
+        public static string[] DecodedLogLines(string logFile)
+        {
+            System.Diagnostics.Trace.Flush();
+            using (var reader = new StreamReader(new FileStream(logFile, FileMode.Open, FileAccess.Read, FileShare.ReadWrite), Encoding.UTF8))
+            {
+                return reader.ReadToEnd().Split(new[] { '\n' }, StringSplitOptions.RemoveEmptyEntries)
+                    .Select(line => Cryption.Crypt(line.TrimEnd('\r'), 13)).ToArray();
+            }
+        }
+
         private static string AsideSettingsFolder => UpdateManagerConstants.SettingsFolder + ".UpdateLibTests";
 
         /// <summary>

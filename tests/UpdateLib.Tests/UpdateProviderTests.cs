@@ -40,10 +40,12 @@ namespace UpdateLib.Tests
         [Fact]
         public void GetAvailableUpdates_FromFolder_DecryptsDefinitionsAndReachesSignatureCheck()
         {
-            ErrorException error = CheckFolder(WriteSource(TestFiles.NewFolder(), "Viewer"));
+            string folder = WriteSource(TestFiles.NewFolder(), "Viewer");
+            ErrorException error = CheckFolder(folder);
 
             Assert.Equal((int)ModelErrors.XmlSignatureNotFound, error.ErrorNumber);
             Assert.Equal("Viewer", error.Data[UpdateManagerConstants.ProductNameKey]);
+            Assert.Equal((int)ModelErrors.XmlSignatureNotFound, Check(new UpdateRequest(ProductTypes.All, folder, false, true)).ErrorNumber);
         }
 
         [Fact]

@@ -109,6 +109,18 @@ namespace UpdateLib.Tests
             Assert.Equal("de", definitions[0].Language);
             Assert.Equal(TimeSpan.FromMinutes(120), UpdateDefinitionsXmlParser.PushFrequency);
             Assert.Equal("Maintenance tonight", UpdateProvider.Message);
+            Assert.Equal("Ten", Assert.Single(UpdateDefinitionsXmlParser.GetUpdateDefinitions(Sections("9.0.0.0", "Nine", "10.0.0.0", "Ten"))).ProductName);
+            Assert.Equal("Three", Assert.Single(UpdateDefinitionsXmlParser.GetUpdateDefinitions(Sections("1.0.0", "Three", "3.*", "New"))).ProductName);
+        }
+
+        private static string Sections(params string[] versionsAndProducts)
+        {
+            string xml = "<UpdateDefinitions>";
+            for (int i = 0; i < versionsAndProducts.Length; i += 2)
+            {
+                xml += "<Update version=\"" + versionsAndProducts[i] + "\"><Products type=\"" + versionsAndProducts[i + 1] + "\" id=\"{P}\"><Product lang=\"en\" error=\"true\">p.xml</Product></Products></Update>";
+            }
+            return xml + "</UpdateDefinitions>";
         }
 
         private const string ProductDefinitions = @"<Definitions>

@@ -7,6 +7,7 @@ using System.Threading;
 using System.Linq;
 using System.Globalization;
 using System.Diagnostics.CodeAnalysis;
+using Torlalor.UpdateManager.Utilities;
 
 namespace Torlalor.UpdateManager
 {
@@ -58,13 +59,13 @@ namespace Torlalor.UpdateManager
 					info.Source = source.Trim();
 					
 					JSonData existingJSonData = new JSonData();
-					// read existing file data if the file exists and then delete for the next statement to write back to the file
-					if (ExistingFileFound())
+					// read existing file data if the file exists; it is deleted once the new json file below holds it
+					bool existingFileFound = ExistingFileFound();
+					if (existingFileFound)
 					{
 						string existingJsonString = File.ReadAllText(fileName);
 						jsonSerializer = new JavaScriptSerializer();
 						existingJSonData = jsonSerializer.Deserialize<JSonData>(existingJsonString);
-						File.Delete(fileName);
 					}
 
 					// new json file to create
@@ -107,7 +108,12 @@ namespace Torlalor.UpdateManager
 						string json = jsonSerializer.Serialize(newJSonData);
 
 						streamWriter.Write(json);
+						string newJsonFilePath = ((FileStream)streamWriter.BaseStream).Name;
 						streamWriter.Close();
+						if (existingFileFound && fileName != newJsonFilePath)
+						{
+							File.Delete(fileName);
+						}
 					}
 					else
 					{
@@ -126,9 +132,10 @@ namespace Torlalor.UpdateManager
 					}
 				}
 			}
-			catch (Exception)
+			catch (Exception exception)
 			{
 				if (null != writer) writer.Close();
+				Logger.DefaultInstance.TryLog(this, exception);
 			}
 		}
 

@@ -74,7 +74,7 @@ namespace Torlalor.UpdateManager.UpdateModel.Xml
                                                     break;
                                                 }
                                                 // this version is higher so keep it
-                                                else if (string.Compare(thisVersionSubStr[i], latestVersionSubStr[i]) > 0)
+                                                else if (int.TryParse(thisVersionSubStr[i], out int thisPart) && int.TryParse(latestVersionSubStr[i], out int latestPart) ? thisPart > latestPart : string.Compare(thisVersionSubStr[i], latestVersionSubStr[i]) > 0)
                                                 {
                                                     latestUpdateManagerVersion = thisVersion;
                                                     break;
@@ -298,7 +298,7 @@ namespace Torlalor.UpdateManager.UpdateModel.Xml
                         else if (runningVersion.Build.ToString(CultureInfo.InvariantCulture) == stringValues[2])
                         {
                             // if it has any revision
-                            if (stringValues[3] == "*")
+                            if (stringValues.Length < 4 || stringValues[3] == "*")
                             {
                                 result = true;
                             }

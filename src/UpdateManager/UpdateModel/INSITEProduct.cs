@@ -253,25 +253,25 @@ namespace Torlalor.UpdateManager.UpdateModel
                     if (u.PrimaryFile.MD5Hash != null)
                     {
                         string md5hash = MD5Generator.DefaultInstance.GenerateMD5Hash(filenamepath);
-                        if (md5hash == u.PrimaryFile.MD5Hash)
+                        if (md5hash != u.PrimaryFile.MD5Hash)
                         {
-                            retVal = false;
+                            retVal = true;
                         }
                     }
                     else if (u.PrimaryFile.SHA1Hash != null)
                     {
                         string sha1hash = SHA1Generator.DefaultInstance.GenerateSHA1Hash(filenamepath);
-                        if (sha1hash == u.PrimaryFile.SHA1Hash)
+                        if (sha1hash != u.PrimaryFile.SHA1Hash)
                         {
-                            retVal = false;
+                            retVal = true;
                         }
                     }
                     else if (u.PrimaryFile.SHA2Hash != null)
                     {
                         string sha2hash = SHA2Generator.DefaultInstance.GenerateSHA2Hash(filenamepath);
-                        if (sha2hash == u.PrimaryFile.SHA2Hash)
+                        if (sha2hash != u.PrimaryFile.SHA2Hash)
                         {
-                            retVal = false;
+                            retVal = true;
                         }
                     }
                     else

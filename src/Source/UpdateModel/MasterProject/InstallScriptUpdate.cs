@@ -62,9 +62,9 @@ namespace Torlalor.UpdateManager.UpdateModel
 
         public override void OnInstalled()
         {
-            // If we've finished out the process, attempt to parse out the
+            // If we've finished out the process and given a log file path, attempt to parse out the
             // error code.
-            if (UpdateResult.ExecutionCompleted == this.UpdateResult)
+            if (UpdateResult.ExecutionCompleted == this.UpdateResult && _setupLogFilename.Length != 0)
             {
                 int setupResult = -1;
                 StreamReader logReader = null;

@@ -10,16 +10,16 @@ namespace Torlalor.UpdateManager.UpdateLib.Unmanaged
         public static nuint HKEY_CURRENT_USER;
 
         [DllImport("Advapi32.dll")]
-        private static extern uint RegOpenKeyEx(nuint hKey, string lpSubKey, uint ulOptions, int samDesired, out int phkResult);
+        private static extern uint RegOpenKeyEx(nuint hKey, string lpSubKey, uint ulOptions, int samDesired, out nuint phkResult);
 
         [DllImport("Advapi32.dll")]
-        private static extern uint RegCloseKey(int hKey);
+        private static extern uint RegCloseKey(nuint hKey);
 
         [DllImport("Advapi32.dll")]
-        public static extern int RegEnumValue(int hKey, int index, string lpValueName, ref uint lpcchValueName, int lpReserved, ref uint lpType, System.Text.StringBuilder lpData, ref uint lpcbData);
+        public static extern int RegEnumValue(nuint hKey, int index, System.Text.StringBuilder lpValueName, ref uint lpcchValueName, int lpReserved, ref uint lpType, System.Text.StringBuilder lpData, ref uint lpcbData);
 
         [DllImport("Advapi32.dll")]
-        public static extern int RegQueryValueEx(int hKey, string lpValueName, int lpReserved, ref uint lpType, System.Text.StringBuilder lpData, ref uint lpcbData);
+        public static extern int RegQueryValueEx(nuint hKey, string lpValueName, int lpReserved, ref uint lpType, System.Text.StringBuilder lpData, ref uint lpcbData);
 
         public static string GetRegKeyValue(nuint inHive, string inKeyName, string inPropertyName)
         {
@@ -28,9 +28,10 @@ namespace Torlalor.UpdateManager.UpdateLib.Unmanaged
 
         private static string GetRegKey64(nuint hive, string keyName, RegAccessRights accessRights, string propertyName)
         {
-            int keyHandle = 0;
+            nuint keyHandle = 0;
             uint valueType = 0x0;
             uint dataSize = 1024;
+            uint nameSize = 1024;
             int bufferCapacity = 1024;
             string result = string.Empty;
             try
@@ -49,7 +50,7 @@ namespace Torlalor.UpdateManager.UpdateLib.Unmanaged
                     }
                     else
                     {
-                        RegEnumValue(keyHandle, 0, propertyName, ref dataSize, 0, ref valueType, buffer, ref dataSize);
+                        RegEnumValue(keyHandle, 0, new StringBuilder((int)nameSize), ref nameSize, 0, ref valueType, buffer, ref dataSize);
                     }
                     result = buffer.ToString();
                 }

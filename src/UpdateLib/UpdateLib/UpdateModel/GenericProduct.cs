@@ -233,25 +233,25 @@ namespace Torlalor.UpdateManager.UpdateModel
                         if (update.PrimaryFile.MD5Hash != null)
                         {
                             string installedMd5Sum = MD5Generator.DefaultInstance.GenerateMD5Hash(targetFilePath);
-                            if (installedMd5Sum == update.PrimaryFile.MD5Hash)
+                            if (installedMd5Sum != update.PrimaryFile.MD5Hash)
                             {
-                                applicable = false;
+                                applicable = true;
                             }
                         }
                         else if (update.PrimaryFile.SHA1Hash != null)
                         {
                             string installedSha1Sum = SHA1Generator.DefaultInstance.GenerateSHA1Hash(targetFilePath);
-                            if (installedSha1Sum == update.PrimaryFile.SHA1Hash)
+                            if (installedSha1Sum != update.PrimaryFile.SHA1Hash)
                             {
-                                applicable = false;
+                                applicable = true;
                             }
                         }
                         else if (update.PrimaryFile.SHA2Hash != null)
                         {
                             string installedSha2Sum = SHA2Generator.DefaultInstance.GenerateSHA2Hash(targetFilePath);
-                            if (installedSha2Sum == update.PrimaryFile.SHA2Hash)
+                            if (installedSha2Sum != update.PrimaryFile.SHA2Hash)
                             {
-                                applicable = false;
+                                applicable = true;
                             }
                         }
                         else
@@ -527,7 +527,8 @@ namespace Torlalor.UpdateManager.UpdateModel
                     }
 
                     // We hold the mutex exclusively. There are no other apps running(?)
-                    m_bIsLocked = true;
+                    // It is closed below, so the product is not locked.
+                    m_bIsLocked = false;
                     return false;
                 }
                 finally

@@ -199,7 +199,6 @@ namespace Torlalor.UpdateManager.UpdateModel
                 plainText = Decsr.ReadToEnd();
                 Decsr.Close();
                 File.Delete(Path.Combine(UpdateManagerConstants.SettingsFolder, Path.GetFileName(filePath)));
-                fileCache[filePath] = plainText;
                 string[] sp = null;
                 string manifestexist = null;
 
@@ -225,6 +224,7 @@ namespace Torlalor.UpdateManager.UpdateModel
                         }
                     }
                 }
+                fileCache[filePath] = plainText;
             }
             else
             {

@@ -59,7 +59,9 @@ namespace Torlalor.UpdateManager.UpdateModel
             PostponeLimit = template.PostponeLimit;
             ForceAfterDate = template.ForceAfterDate;
             NotifyUser = template.NotifyUser;
-            CompletelySilent = false;
+            CompletelySilent = template.CompletelySilent;
+            PushOnly = template.PushOnly;
+            ActiveDate = template.ActiveDate;
         }
 
         #endregion

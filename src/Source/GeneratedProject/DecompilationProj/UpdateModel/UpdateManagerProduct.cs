@@ -171,8 +171,8 @@ namespace Torlalor.UpdateManager.UpdateModel
 		{
 			lock (mSynchObject)
 			{
-				// Free up our mutex.
-				if (mProcessLock != null)
+				// Free up our mutex once every recursive lock is undone.
+				if (mProcessLock != null && --mLockCount == 0)
 				{
 					mProcessLock.Close();
 					mProcessLock = null;

@@ -42,7 +42,7 @@ namespace Torlalor.UpdateManager.Utilities
                 }
                 catch (System.Exception e)
                 {
-                    Logger.DefaultInstance.TryLog(null, GetLogMessage(EncodedStrings.nFi63yeK2c(8254)) + key);
+                    Logger.DefaultInstance.TryLog(null, EncodedStrings.nFi63yeK2c(8254) + key);
                     Logger.DefaultInstance.TryLog(null, e);
                     return string.Empty;
                 }

@@ -341,7 +341,7 @@ namespace Torlalor.UpdateManager.UpdateModel
         {
             bool appliesToTargetProduct = false;
 
-            if ((targetProductVersion.Length == 0) || (targetProductVersion.Contains(installedProductVersion)))
+            if ((targetProductVersion.Length == 0) || Array.Exists(targetProductVersion.Split(','), version => version.Trim() == installedProductVersion))
             {
                 appliesToTargetProduct = true;
             }
