@@ -1,7 +1,7 @@
 namespace Torlalor.UpdateManager.UpdateModel
 {
     using System;
-    using EncodedStrings = CsLib.FcBF8LrydE.Huv1AQEbTnmU4Txoo5;
+    using CsLib;
 
     internal static class CommandLineProcesser
     {
@@ -14,12 +14,12 @@ namespace Torlalor.UpdateManager.UpdateModel
         public static void Process(ExecutableUpdate update, string languageId)
         {
             string arguments = update.InstallArguments;
-            arguments = arguments.Replace(EncodedStrings.nFi63yeK2c(8286), update.LocalDirectory);
-            arguments = arguments.Replace(EncodedStrings.nFi63yeK2c(8316), languageId);
+            arguments = arguments.Replace(EncodedStrings.GetString(8286), update.LocalDirectory);
+            arguments = arguments.Replace(EncodedStrings.GetString(8316), languageId);
             var installScriptUpdate = update as InstallScriptUpdate;
             if (installScriptUpdate != null)
             {
-                arguments = arguments.Replace(EncodedStrings.nFi63yeK2c(8336), installScriptUpdate.SetupLogFilename);
+                arguments = arguments.Replace(EncodedStrings.GetString(8336), installScriptUpdate.SetupLogFilename);
             }
             update.InstallArguments = arguments;
         }

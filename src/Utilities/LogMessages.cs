@@ -2,7 +2,7 @@ namespace Torlalor.UpdateManager.Utilities
 {
     using System.Reflection;
     using System.Resources;
-    using EncodedStrings = CsLib.FcBF8LrydE.Huv1AQEbTnmU4Txoo5;
+    using CsLib;
 
     public static class LogMessages
     {
@@ -24,7 +24,7 @@ namespace Torlalor.UpdateManager.Utilities
         [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
         private static void InitializeResourceManager()
         {
-            resourceManager = new ResourceManager(EncodedStrings.nFi63yeK2c(8164), Assembly.GetExecutingAssembly());
+            resourceManager = new ResourceManager(EncodedStrings.GetString(8164), Assembly.GetExecutingAssembly());
         }
 
         [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
@@ -42,7 +42,7 @@ namespace Torlalor.UpdateManager.Utilities
                 }
                 catch (System.Exception e)
                 {
-                    Logger.DefaultInstance.TryLog(null, EncodedStrings.nFi63yeK2c(8254) + key);
+                    Logger.DefaultInstance.TryLog(null, EncodedStrings.GetString(8254) + key);
                     Logger.DefaultInstance.TryLog(null, e);
                     return string.Empty;
                 }

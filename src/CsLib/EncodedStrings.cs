@@ -1,16 +1,16 @@
-namespace CsLib.FcBF8LrydE
+namespace CsLib
 {
     /// <summary>
     /// The assembly's coded strings, looked up by their number.
     /// </summary>
-    internal static class Huv1AQEbTnmU4Txoo5
+    internal static class EncodedStrings
     {
         /// <summary>
         /// Gets the string with the given number.
         /// </summary>
         /// <param name="index">The number of the string.</param>
         /// <returns>The string.</returns>
-        internal static string nFi63yeK2c(int index)
+        internal static string GetString(int index)
         {
             switch (index)
             {
