@@ -23,7 +23,7 @@ namespace Torlalor.UpdateManager.UpdateModel.Xml
             using (XmlTextReader reader = new XmlTextReader(fileIn))
             {
                 bool fileFound = false;
-                bool folderInfoCollectorFound = false;
+                bool updateManagerUpdateFound = false;
 
                 while (reader.Read())
                 {
@@ -52,18 +52,18 @@ namespace Torlalor.UpdateManager.UpdateModel.Xml
 
                             //If FileInformation is true, then we fall through and make sure UpdateManagerUpdate is
                             //also true and return this evaluation when done.
-                            folderInfoCollectorFound = true;
+                            updateManagerUpdateFound = true;
                             break;
                         }
                     }                    
-                    if (fileFound == true && folderInfoCollectorFound == true)
+                    if (fileFound == true && updateManagerUpdateFound == true)
                     {
                         break;
                     }
                 }
                 reader.Close();
                 fileIn.Close();
-                return !fileFound ? false : folderInfoCollectorFound;
+                return fileFound && updateManagerUpdateFound;
             }
         }
 
@@ -114,8 +114,8 @@ namespace Torlalor.UpdateManager.UpdateModel.Xml
                                         uMonth = int.Parse(updateMonth);
                                         uDay = int.Parse(updateDay);
 
-                                        if ((int)uType < 1 ||
-                                             (int)uType > 3)
+                                        if (uType < UpdateType.FISType ||
+                                             uType > UpdateType.ManualType)
                                         {
                                             update = null;
                                         }
@@ -189,8 +189,7 @@ namespace Torlalor.UpdateManager.UpdateModel.Xml
                                         update.Name = updateFileName;
                                         update.Type = uType;
 
-                                        DateTime createdDate = new DateTime(uYear, uMonth, uDay, 0, 0, 0);
-                                        update.CreatedDate = createdDate;
+                                        update.CreatedDate = new DateTime(uYear, uMonth, uDay, 0, 0, 0);
                                         update.Product = ProductTypes.INSITE;
                                         update.ProductId = UpdateManagerConstants.INSITEProductID;
 
@@ -221,7 +220,7 @@ namespace Torlalor.UpdateManager.UpdateModel.Xml
         [MethodImpl(MethodImplOptions.NoInlining)]
         private static bool IsHexString(string hash)
         {
-            bool isstring = true;
+            bool isHex = true;
             char[] charArray = hash.ToCharArray();
             char c;
 
@@ -233,12 +232,12 @@ namespace Torlalor.UpdateManager.UpdateModel.Xml
                 {
                     if (c < 'a' || c > 'f')
                     {
-                        isstring = false;
+                        isHex = false;
                         break;
                     }
                 }
             }
-            return isstring;
+            return isHex;
         }
 
         #endregion

@@ -325,23 +325,22 @@ namespace Torlalor.UpdateManager.UpdateModel.Xml
                         string showError = xmlReaderSubtree.GetAttribute(UpdateManagerConstants.ShowError);
                         string xmlLocation = xmlReaderSubtree.ReadString();
 
-                        ProductXmlDefinition ob = new ProductXmlDefinition();
+                        ProductXmlDefinition productXmlDefinition = new ProductXmlDefinition();
 
-                        ob.Products = productTypes;
-                        ob.ProductName = productName;
-                        ob.ProductID = productID;
-                        ob.ShowError = Boolean.Parse(showError);
-                        ob.Language = updateLanguage;
-                        ob.Location = xmlLocation;
-                        ob.InstalledVerInformation = installedVersionInformation;
-                        updateElements.Add(ob);
+                        productXmlDefinition.Products = productTypes;
+                        productXmlDefinition.ProductName = productName;
+                        productXmlDefinition.ProductID = productID;
+                        productXmlDefinition.ShowError = Boolean.Parse(showError);
+                        productXmlDefinition.Language = updateLanguage;
+                        productXmlDefinition.Location = xmlLocation;
+                        productXmlDefinition.InstalledVerInformation = installedVersionInformation;
+                        updateElements.Add(productXmlDefinition);
                         #endregion
 
                     }
                     else if (xmlReaderSubtree.Name == UpdateManagerConstants.ShowHistoryInService)
                     {
-                        ProductXmlDefinition ob = default(ProductXmlDefinition);
-                        ob = updateElements[updateElements.Count - 1];
+                        ProductXmlDefinition lastUpdateElement = updateElements[updateElements.Count - 1];
 
                         bool productHistory = false;
 
@@ -355,7 +354,7 @@ namespace Torlalor.UpdateManager.UpdateModel.Xml
                             productHistory = Boolean.Parse(showProductionHistory);
                         }
 
-                        productHistoryMap.Add(ob.ProductID, productHistory);
+                        productHistoryMap.Add(lastUpdateElement.ProductID, productHistory);
 
                     }                
                     else if (xmlReaderSubtree.Name == UpdateManagerConstants.ProductRegistrationInformation)
@@ -385,10 +384,9 @@ namespace Torlalor.UpdateManager.UpdateModel.Xml
 
             #region Product History Element
 
-            foreach (var keyValue in updateElements)
+            foreach (var updateElement in updateElements)
             {
-                ProductXmlDefinition productXmlDef = default(ProductXmlDefinition);
-                productXmlDef = keyValue;
+                ProductXmlDefinition productXmlDef = updateElement;
                 productXmlDef.InstalledVerInformation = installedVersionInformation;
 
                 foreach(var productHist in productHistoryMap)

@@ -24,8 +24,8 @@ namespace Torlalor.UpdateManager.UpdateModel.Xml
         [MethodImpl(MethodImplOptions.NoInlining)]
         public bool CheckFormat(string xmlFileContents)
         {
-            bool uploadTypeFound = false;
-            bool packageFound = false;
+            bool packageNodeFound = false;
+            bool updateNodeFound = false;
             // Create an XmlTextReader using StringReader.
             using (StringReader stringReader = new StringReader(xmlFileContents))
             {
@@ -39,22 +39,22 @@ namespace Torlalor.UpdateManager.UpdateModel.Xml
                         {
                             if (UpdateManagerConstants.PackageNode == xmlReader.Name)
                             {
-                                uploadTypeFound = true;
+                                packageNodeFound = true;
                             }
                             else if (UpdateManagerConstants.UpdateNode == xmlReader.Name)
                             {
-                                packageFound = true;
+                                updateNodeFound = true;
                             }
                         }
                         // If everything is found, break out.
-                        if (packageFound && uploadTypeFound)
+                        if (updateNodeFound && packageNodeFound)
                         {
                             break;
                         }
                     }
                     xmlReader.Close();
                     stringReader.Close();
-                    return packageFound && uploadTypeFound;
+                    return updateNodeFound && packageNodeFound;
                 }
             }
         }
@@ -101,7 +101,7 @@ namespace Torlalor.UpdateManager.UpdateModel.Xml
         private List<Update> ReadPackage(XmlReader reader)
         {
             List<Update> updates = new List<Update>();
-            string uploadType = string.Empty;
+            string productType = string.Empty;
             string productCode = string.Empty;
             while (reader.Read())
             {
@@ -110,7 +110,7 @@ namespace Torlalor.UpdateManager.UpdateModel.Xml
                     switch (reader.Name)
                     {
                         case UpdateManagerConstants.UpdateNode:
-                            uploadType = reader.GetAttribute(UpdateManagerConstants.TypeAttribute);
+                            productType = reader.GetAttribute(UpdateManagerConstants.TypeAttribute);
                             productCode = reader.GetAttribute(UpdateManagerConstants.ProductAttribute);
                             break;
                         case UpdateManagerConstants.UpdateItemNode:
@@ -118,13 +118,13 @@ namespace Torlalor.UpdateManager.UpdateModel.Xml
                             Update update = ReadUpdateItem(reader.ReadSubtree());
                             update.UpdateId = id;
                             update.ProductId = productCode;
-                            update.Product = GetProductType(productCode, uploadType);
+                            update.Product = GetProductType(productCode, productType);
                             //Assign product to child updates
                             if (update is ParentUpdate)
                             {
                                 foreach (var childUpdate in ((ParentUpdate)update).ChildUpdates)
                                 {
-                                    childUpdate.Product = GetProductType(productCode, uploadType);
+                                    childUpdate.Product = GetProductType(productCode, productType);
                                 }
                             }
                             updates.Add(update);
@@ -395,7 +395,7 @@ namespace Torlalor.UpdateManager.UpdateModel.Xml
                             fileInfo.SHA1Hash = reader.ReadString();
                             break;
                         case UpdateManagerConstants.SHA2HashNode:
-                            fileInfo.SHA2Hash = Convert.ToString(reader.ReadString());
+                            fileInfo.SHA2Hash = reader.ReadString();
                             break;
                         case UpdateManagerConstants.SizeNode:
                             fileInfo.Size = Convert.ToInt64(reader.ReadString());
@@ -446,7 +446,7 @@ namespace Torlalor.UpdateManager.UpdateModel.Xml
                             break;
 
                         case UpdateManagerConstants.SHA2HashNode:
-                            zipFileInformation.SHA2Hash = Convert.ToString(reader.ReadString());
+                            zipFileInformation.SHA2Hash = reader.ReadString();
                             break;
 
                         case UpdateManagerConstants.SizeNode:
@@ -532,7 +532,7 @@ namespace Torlalor.UpdateManager.UpdateModel.Xml
         /// <param name="productCode">Torlalor internal product code.</param>
         /// <returns>ProductTypes</returns>
         [MethodImpl(MethodImplOptions.NoInlining)]
-        private ProductTypes GetProductType(string productCode, string uploadType)
+        private ProductTypes GetProductType(string productCode, string productType)
         {
             ProductTypes type;
             if (UpdateManagerConstants.INSITEProductID != productCode &&
@@ -542,7 +542,7 @@ namespace Torlalor.UpdateManager.UpdateModel.Xml
             }
             else
             {
-                type = (ProductTypes)Enum.Parse(typeof(ProductTypes), uploadType);
+                type = (ProductTypes)Enum.Parse(typeof(ProductTypes), productType);
             }
             return type;
         }

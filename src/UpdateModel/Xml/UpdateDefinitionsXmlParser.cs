@@ -164,13 +164,13 @@ namespace Torlalor.UpdateManager.UpdateModel.Xml
                             //if at the push frequency node, set the value
                             if (theXmlReader.Name == "Update")
                             {
-                                const string stringify = "PushFrequency";
-                                string tf = theXmlReader.GetAttribute(stringify);
-                                if (!(tf is null))//attribute exists
+                                const string pushFrequencyAttribute = "PushFrequency";
+                                string pushFrequencyText = theXmlReader.GetAttribute(pushFrequencyAttribute);
+                                if (!(pushFrequencyText is null))//attribute exists
                                 {
                                     try
                                     {
-                                        TimeSpan val = TimeSpan.FromMinutes(Convert.ToInt32(tf, CultureInfo.InvariantCulture));
+                                        TimeSpan val = TimeSpan.FromMinutes(Convert.ToInt32(pushFrequencyText, CultureInfo.InvariantCulture));
                                         if (val > MaxFrequency)
                                         {
                                             PushFrequency = MaxFrequency;
@@ -180,9 +180,9 @@ namespace Torlalor.UpdateManager.UpdateModel.Xml
                                             PushFrequency = val;
                                         }
                                     }
-                                    catch (Exception str)
+                                    catch (Exception ex)
                                     {
-                                        Logger.DefaultInstance.TryLog(null, str);
+                                        Logger.DefaultInstance.TryLog(null, ex);
                                         continue;
                                     }
                                 }
