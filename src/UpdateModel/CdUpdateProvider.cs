@@ -48,13 +48,13 @@ namespace Torlalor.UpdateManager.UpdateModel
             string outputXml = null;
             DriveInfo[] drives = DriveInfo.GetDrives();
 
-            string driveName = string.Empty;
+            string definitionsFilePath = string.Empty;
             foreach (DriveInfo drive in drives)
             {
                 if (DriveType.CDRom == drive.DriveType)
                 {
-                    driveName = drive.Name + UpdateManagerConstants.DefaultMasterFileDir + CDDefinitionFilePath;
-                    if (drive.IsReady && File.Exists(driveName))
+                    definitionsFilePath = drive.Name + UpdateManagerConstants.DefaultMasterFileDir + CDDefinitionFilePath;
+                    if (drive.IsReady && File.Exists(definitionsFilePath))
                     {
                         foundCd = true;
                         _drivePath = drive.Name;
@@ -65,7 +65,7 @@ namespace Torlalor.UpdateManager.UpdateModel
 
             if (foundCd)
             {
-                outputXml = DecryptDedDefFile(driveName, null);
+                outputXml = DecryptDedDefFile(definitionsFilePath, null);
 
                 Logger.DefaultInstance.TryLog(this, LogMessages.GetLogMessage(LogEventId.UpdateListReceieveSuccess));
 

@@ -16,7 +16,7 @@ namespace Torlalor.UpdateManager.UpdateModel
     abstract class CustomPathUpdateProvider : UpdateProvider
     {
         static Dictionary<string, string> fileCache = new Dictionary<string, string>();
-        static IntPtr intPtr;
+        static IntPtr _DLLHandle;
 
         public CustomPathUpdateProvider(UpdateRequest request) : base(request)
         {
@@ -37,7 +37,7 @@ namespace Torlalor.UpdateManager.UpdateModel
                 throw new ErrorException(ModelErrors.CustomSourceInaccessible);
             }
             string defPath = Path.Combine(_request.UpdatesPath, DefinitionsFileName);
-            string defPath2 = Path.Combine(_request.UpdatesPath + StringIndex.SubManifest, DefinitionsFileName);
+            string subManifestDefPath = Path.Combine(_request.UpdatesPath + StringIndex.SubManifest, DefinitionsFileName);
 
             if (File.Exists(defPath))
             {
@@ -46,12 +46,12 @@ namespace Torlalor.UpdateManager.UpdateModel
                 Logger.DefaultInstance.TryLog(this, LogMessages.GetLogMessage(StringIndex.GetDeffinitions));
                 return UpdateDefinitionsXmlParser.GetUpdateDefinitions(rawFileContents);
             }
-            else if (File.Exists(defPath2))
+            else if (File.Exists(subManifestDefPath))
             {
-                string rawFileContents2 = GetUnEncryptedDefinitionFileContents(defPath2); 
+                string rawFileContents = GetUnEncryptedDefinitionFileContents(subManifestDefPath); 
                 
                 Logger.DefaultInstance.TryLog(this, LogMessages.GetLogMessage(StringIndex.GetDeffinitions));
-                return UpdateDefinitionsXmlParser.GetUpdateDefinitions(rawFileContents2);
+                return UpdateDefinitionsXmlParser.GetUpdateDefinitions(rawFileContents);
             }
             else
             {
@@ -75,7 +75,7 @@ namespace Torlalor.UpdateManager.UpdateModel
                 throw new ErrorException(ModelErrors.CustomSourceInaccessible);
             }
             string defFilePath = Path.Combine(_request.UpdatesPath, url);
-            string defFilePath2 = Path.Combine(_request.UpdatesPath + StringIndex.SubManifest, url);
+            string subManifestDefFilePath = Path.Combine(_request.UpdatesPath + StringIndex.SubManifest, url);
             string rawFileContents;
             if (File.Exists(defFilePath))
             {
@@ -84,9 +84,9 @@ namespace Torlalor.UpdateManager.UpdateModel
                 Logger.DefaultInstance.TryLog(this, LogMessages.GetLogMessage(StringIndex.GetProductDeffinitions));
                 return ProductDefinitionsXMLParser.GetProductDefinitions(rawFileContents);
             }
-            else if (File.Exists(defFilePath2))
+            else if (File.Exists(subManifestDefFilePath))
             {
-                rawFileContents = GetUnEncryptedDefinitionFileContents(defFilePath2, productName);
+                rawFileContents = GetUnEncryptedDefinitionFileContents(subManifestDefFilePath, productName);
                 
                 Logger.DefaultInstance.TryLog(this, LogMessages.GetLogMessage(StringIndex.GetProductDeffinitions));
                 return ProductDefinitionsXMLParser.GetProductDefinitions(rawFileContents);
@@ -189,22 +189,22 @@ namespace Torlalor.UpdateManager.UpdateModel
             }
 
             string plainText = string.Empty;
-            intPtr = DllImports.LoadLibrary(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ProgramFilesX86), StringIndex.SltUtilPath));
+            _DLLHandle = DllImports.LoadLibrary(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ProgramFilesX86), StringIndex.SltUtilPath));
             //Copying file into Settings Folder need to decrypt the files
             File.Copy(filePath, Path.Combine(UpdateManagerConstants.SettingsFolder, Path.GetFileName(filePath)), true);
             //Decrypt the copied file in the working directory
             if (DllImports.FileDecrypt(Path.Combine(SettingsFolder, Path.GetFileName(filePath)), out plainText) == 0)
             {
-                StreamReader Decsr = File.OpenText(Path.Combine(SettingsFolder, Path.GetFileName(filePath)));
-                plainText = Decsr.ReadToEnd();
-                Decsr.Close();
+                StreamReader reader = File.OpenText(Path.Combine(SettingsFolder, Path.GetFileName(filePath)));
+                plainText = reader.ReadToEnd();
+                reader.Close();
                 File.Delete(Path.Combine(UpdateManagerConstants.SettingsFolder, Path.GetFileName(filePath)));
-                string[] sp = null;
-                string manifestexist = null;
+                string[] pathParts = null;
+                string fileName = null;
 
-                sp = filePath.Split('/');
-                manifestexist =  sp[sp.Length - 1];
-                if ((manifestexist != StringIndex.ManifestFileName))
+                pathParts = filePath.Split('/');
+                fileName =  pathParts[pathParts.Length - 1];
+                if ((fileName != StringIndex.ManifestFileName))
                 {
                     //Signature not validated for the utility manifest as it is placed on a public folder and is not signed.
                     var t = XmlSignatureValidator.VerifyXMLSignature(plainText, productName);

@@ -248,7 +248,7 @@ namespace Torlalor.UpdateManager.UpdateModel
                     try
                     {
                         // If there is any communication error during FileDownload process, retry for maximum 3 times...
-                        for (int tryCount = 1; tryCount <= 3; tryCount++)
+                        for (int tryCount = 1; tryCount <= UpdateManagerConstants.TransientErrorAttempts; tryCount++)
                         {
                             bool retry = false;
                             // Dll from ServerXML...
@@ -272,7 +272,7 @@ namespace Torlalor.UpdateManager.UpdateModel
                                 retry = true;
                                 Logger.DefaultInstance.TryLog(null,
                                     LogMessages.GetLogMessage(LogEventId.TryCountForFileDownLoad) + tryCount);
-                                if (tryCount == 3)
+                                if (tryCount == UpdateManagerConstants.TransientErrorAttempts)
                                 {
                                     throw new WebErrorException(ModelErrors.ErrorCreatingWebResponse, innerException);
                                 }
@@ -298,9 +298,9 @@ namespace Torlalor.UpdateManager.UpdateModel
                     }
                     else
                     {
-                        if (innerException.ErrorNumber == 3010 || 
-                            innerException.ErrorNumber == 3024 || 
-                            innerException.ErrorNumber == 3026)
+                        if ((ModelErrors)innerException.ErrorNumber == ModelErrors.ErrorCreatingWebResponse || 
+                            (ModelErrors)innerException.ErrorNumber == ModelErrors.WebsiteDownOrUnreachable || 
+                            (ModelErrors)innerException.ErrorNumber == ModelErrors.FileNotFound)
                         {
                             Logger.DefaultInstance.Log(this,
                                 LogMessages.GetLogMessage(LogEventId.WebserverConnectionFailed));
@@ -320,11 +320,11 @@ namespace Torlalor.UpdateManager.UpdateModel
 				_urlCache[uriString] = outputXml;
             }
 
-            string[] temp = null;
+            string[] uriParts = null;
             string filename = null;
 
-            temp = uriString.Split('/');
-            filename = temp[temp.Length - 1];
+            uriParts = uriString.Split('/');
+            filename = uriParts[uriParts.Length - 1];
             if (filename != UpdateManagerConstants.DefinitionsFileName)
             {
                 Logger.DefaultInstance.TryLog(null,

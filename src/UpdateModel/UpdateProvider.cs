@@ -18,7 +18,7 @@ namespace Torlalor.UpdateManager.UpdateModel
         #region Private Fields
 
         //475957 - Product codes list
-        private static Dictionary<string, Product> productOtemilist = new Dictionary<string, Product>();
+        private static Dictionary<string, Product> productsById = new Dictionary<string, Product>();
 
         private static object listObject = new object();
 
@@ -122,7 +122,7 @@ namespace Torlalor.UpdateManager.UpdateModel
             {
                 lock (listObject)
                 {
-                    return productOtemilist;
+                    return productsById;
                 }
             }
 
@@ -130,7 +130,7 @@ namespace Torlalor.UpdateManager.UpdateModel
             {
                 lock (listObject)
                 {
-                    productOtemilist = value;
+                    productsById = value;
                 }
             }
         }
@@ -465,7 +465,7 @@ namespace Torlalor.UpdateManager.UpdateModel
         /// <returns>the URL pointing to the update definitions</returns>
         public static string GetUpdateDefinitionsUrl()
         {
-            string msg = DefaultUpdateDefinitionsUrl;
+            string updateDefinitionsUrl = DefaultUpdateDefinitionsUrl;
             // determine where the update definitions file is pointing to
             string path = Path.Combine(UpdateManagerConstants.SettingsFolder, "key");
             if (true == File.Exists(path))
@@ -473,12 +473,12 @@ namespace Torlalor.UpdateManager.UpdateModel
                 using (StreamReader reader = File.OpenText(path))
                 {
                     string url = reader.ReadToEnd();
-                    msg = Cryption.Crypt(url, UpdateManagerConstants.SeedValue);
+                    updateDefinitionsUrl = Cryption.Crypt(url, UpdateManagerConstants.SeedValue);
 
-                    Logger.DefaultInstance.TryLog(null, LogMessages.GetLogMessage("Found update definitions file in ") + path + LogMessages.GetLogMessage(", pointing to ") + msg);
+                    Logger.DefaultInstance.TryLog(null, LogMessages.GetLogMessage("Found update definitions file in ") + path + LogMessages.GetLogMessage(", pointing to ") + updateDefinitionsUrl);
                 }
             }
-            return msg;
+            return updateDefinitionsUrl;
         }
 
         #region Helper methods
@@ -573,9 +573,9 @@ namespace Torlalor.UpdateManager.UpdateModel
             lock (listObject)
             {
                 if ((false == string.IsNullOrEmpty(productId)) &&
-                    (false == productOtemilist.ContainsKey(productId)))
+                    (false == productsById.ContainsKey(productId)))
                 {
-                    productOtemilist.Add(productId, currentProduct);
+                    productsById.Add(productId, currentProduct);
                 }
             }
         }
@@ -592,9 +592,9 @@ namespace Torlalor.UpdateManager.UpdateModel
             lock (listObject)
             {
                 if ((false == string.IsNullOrEmpty(productId)) &&
-                    (productOtemilist.ContainsKey(productId)))
+                    (productsById.ContainsKey(productId)))
                 {
-                    tempProduct = productOtemilist[productId];
+                    tempProduct = productsById[productId];
                 }
             }
 
