@@ -148,12 +148,12 @@ namespace Torlalor.UpdateManager.UpdateModel
                                 if (!String.IsNullOrEmpty(newUpdate.RelativeFilePath))
                                 {
                                     pFileUpdate.DestinationFilename = Path.GetDirectoryName(GetExecutablePath()) + newUpdate.RelativeFilePath +
-                                                                      ((FileInformation)(newUpdate.PrimaryFile)).FileName;
+                                                                      newUpdate.PrimaryFile.FileName;
                                 }
                                 else
                                 {
                                     pFileUpdate.DestinationFilename = Path.GetDirectoryName(GetExecutablePath()) + this.prodRelFilePath +
-                                                                      ((FileInformation)(newUpdate.PrimaryFile)).FileName;
+                                                                      newUpdate.PrimaryFile.FileName;
                                 }
                             }
 
@@ -217,12 +217,12 @@ namespace Torlalor.UpdateManager.UpdateModel
                 if (!String.IsNullOrEmpty(update.RelativeFilePath))
                 {
                     targetFilePath = Path.GetDirectoryName(GetExecutablePath()) + update.RelativeFilePath +
-                                                            ((FileInformation)(update.PrimaryFile)).FileName;
+                                                            update.PrimaryFile.FileName;
                 }
                 else
                 {
                     targetFilePath = Path.GetDirectoryName(GetExecutablePath()) + this.prodRelFilePath + 
-                                                            ((FileInformation)(update.PrimaryFile)).FileName;
+                                                            update.PrimaryFile.FileName;
                 }
 
                 FileInfo installedFile = new FileInfo(targetFilePath);
@@ -271,9 +271,8 @@ namespace Torlalor.UpdateManager.UpdateModel
 
                 if (!String.IsNullOrEmpty(update.TargetProductVersion))
                 {
-                    bool tgtProdApplicable = update.TargetProductUpdateApplies(update.TargetProductVersion,
-                                                                               userProdInstalledVer.ToString());
-                    if (tgtProdApplicable)
+                    if (update.TargetProductUpdateApplies(update.TargetProductVersion,
+                                                          userProdInstalledVer.ToString()))
                     {
                         applicable = true;
                     }
@@ -298,9 +297,8 @@ namespace Torlalor.UpdateManager.UpdateModel
                     }
                     else if (!String.IsNullOrEmpty(update.TargetProductVersion))
                     {
-                        bool tgtProdApplicable = update.TargetProductUpdateApplies(update.TargetProductVersion,
-                                                                                    userProdInstalledVer.ToString());
-                        if (tgtProdApplicable)
+                        if (update.TargetProductUpdateApplies(update.TargetProductVersion,
+                                                              userProdInstalledVer.ToString()))
                         {
                             applicable = true;
                         }
@@ -473,7 +471,7 @@ namespace Torlalor.UpdateManager.UpdateModel
 
                 try
                 {
-                    bool ownsUpdateManagerMutex = false;
+                    bool ownsProductMutexes = false;
                     try
                     {
                         Mutex checkMutex = null;
@@ -486,10 +484,10 @@ namespace Torlalor.UpdateManager.UpdateModel
                         {
                             foreach (string progRunID in m_progRunIDs)
                             {
-                                checkMutex = new Mutex(true, progRunID, out ownsUpdateManagerMutex);
+                                checkMutex = new Mutex(true, progRunID, out ownsProductMutexes);
                                 this.m_mutexes.Add(checkMutex);
 
-                                if (false == ownsUpdateManagerMutex)
+                                if (false == ownsProductMutexes)
                                 {
                                     break;
                                 }
@@ -497,7 +495,7 @@ namespace Torlalor.UpdateManager.UpdateModel
                         }
                         else
                         {
-                            ownsUpdateManagerMutex = true;
+                            ownsProductMutexes = true;
                         }
                     }
                     catch (UnauthorizedAccessException uax)
@@ -519,7 +517,7 @@ namespace Torlalor.UpdateManager.UpdateModel
                         throw new ErrorException(ModelErrors.ErrorCreatingMutex, ae);
                     }
                     
-                    if (false == ownsUpdateManagerMutex)
+                    if (false == ownsProductMutexes)
                     {
                         // We do not hold the mutex. There is probably some other app running.
                         m_bIsLocked = false;

@@ -30,7 +30,7 @@ namespace Torlalor.UpdateManager.UpdateModel
         private static Mutex updateMutex = null;
         private static int globalCount = 0;
         private static int lockCount = 0;
-        private static int lockCount2 = 0;
+        private static int updateCount = 0;
         private static object thisLock = new object();
         private bool historyEnabled = false;
 
@@ -124,9 +124,7 @@ namespace Torlalor.UpdateManager.UpdateModel
                     }
                     else
                     {
-                        bool checkversion = u.TargetProductUpdateApplies(u.TargetProductVersion, version.Version);
-
-                        if (checkversion)
+                        if (u.TargetProductUpdateApplies(u.TargetProductVersion, version.Version))
                         {
                             if (UpdateType.FISType == u.Type || UpdateType.MsiBasedFeaturePackUpdate == u.Type)
                             {
@@ -193,8 +191,7 @@ namespace Torlalor.UpdateManager.UpdateModel
                     // First check to see if INSITE is even installed
                     ProductVersion version = GetInstalledVersionDetails();
 
-                    bool checkversion = update.TargetProductUpdateApplies(update.TargetProductVersion, version.Version);
-                    if (checkversion)
+                    if (update.TargetProductUpdateApplies(update.TargetProductVersion, version.Version))
                     {
                         if (UpdateType.FISType == update.Type || UpdateType.MsiBasedFeaturePackUpdate == update.Type)
                         {
@@ -291,8 +288,7 @@ namespace Torlalor.UpdateManager.UpdateModel
 
             if (!string.IsNullOrEmpty(u.TargetProductVersion))
             {
-                bool checkversion = u.TargetProductUpdateApplies(u.TargetProductVersion, version.ToString());
-                if (checkversion == true)
+                if (u.TargetProductUpdateApplies(u.TargetProductVersion, version.ToString()))
                 {
                     retVal = true;
                 }
@@ -344,10 +340,10 @@ namespace Torlalor.UpdateManager.UpdateModel
                 {
                     bool global = HasGlobalMutex();
                     ReleaseGlobalMutex();
-                    bool eventflag = HasUpdateMutex();
+                    bool hasUpdateMutex = HasUpdateMutex();
                     ReleaseUpdateMutex();
 
-                    if (eventflag && global != false)
+                    if (hasUpdateMutex && global != false)
                     {
                         Process[] procs = Process.GetProcessesByName("INSITE");
                         if (procs.Length != 0)
@@ -378,7 +374,7 @@ namespace Torlalor.UpdateManager.UpdateModel
             bool isLocked = false;
             lock (thisLock)
             {
-                bool eventflag = HasLockMutex();
+                bool hasLockMutex = HasLockMutex();
                 bool global = HasGlobalMutex();
                 bool local = true;
                 // Check to see if this is Vista or higher. If not Vista or higher then the OS is
@@ -393,7 +389,7 @@ namespace Torlalor.UpdateManager.UpdateModel
                 {
                     local = true;
                 }
-                if ((local) && (global != false) && (eventflag != false))
+                if ((local) && (global != false) && (hasLockMutex != false))
                 {
                     ILogger logger = Logger.DefaultInstance;
                     logger.TryLog(this, LogMessages.GetLogMessage("UpdateMutex Lock Sucessful"));
@@ -565,7 +561,7 @@ namespace Torlalor.UpdateManager.UpdateModel
                     //open the Version.xml
                     reader = File.OpenText(installedLocation + @"\Version.xml");
                     string xmlFile = reader.ReadToEnd();
-                    string unCryptXML = Cryption.Crypt(xmlFile, 13);
+                    string unCryptXML = Cryption.Crypt(xmlFile, UpdateManagerConstants.SeedValue);
 
                     xmlReader = XmlReader.Create(new StringReader(unCryptXML));
                     if (xmlReader != null)
@@ -745,7 +741,7 @@ namespace Torlalor.UpdateManager.UpdateModel
             if (updateMutex != null)  // if we already have it then..
             {
                 created = true;
-                ++lockCount2; // increment reference count.
+                ++updateCount; // increment reference count.
             }
             else
             {
@@ -757,7 +753,7 @@ namespace Torlalor.UpdateManager.UpdateModel
                 }
                 else
                 {
-                    ++lockCount2; // increment reference count
+                    ++updateCount; // increment reference count
                 }
             }
             return created;
@@ -768,10 +764,10 @@ namespace Torlalor.UpdateManager.UpdateModel
         /// </summary>
         private void ReleaseUpdateMutex()
         {
-            --lockCount2;
-            if (lockCount2 <= 0)
+            --updateCount;
+            if (updateCount <= 0)
             {
-                lockCount2 = 0; // set the ref count to 0 again
+                updateCount = 0; // set the ref count to 0 again
                 if (updateMutex != null)
                 {
                     updateMutex.Close();
@@ -969,7 +965,7 @@ namespace Torlalor.UpdateManager.UpdateModel
                 updatesInGroup.ProductId = UpdateManagerConstants.INSITEProductID;
                 foreach (Update child in childList)
                 {
-                    bool flagnotdone = true;
+                    bool childNeeded = true;
                     MetadataFileUpdate metadataFile = child as MetadataFileUpdate;
                     FileUpdate fileUpdate = child as FileUpdate;
                     if (child.Type == UpdateType.FISType || child.Type == UpdateType.HelpType || child.Type == UpdateType.ManualType)
@@ -985,48 +981,48 @@ namespace Torlalor.UpdateManager.UpdateModel
                                     {
                                         if (MD5Generator.DefaultInstance.GenerateMD5Hash(fi.FullName) == child.PrimaryFile.MD5Hash)
                                         {
-                                            flagnotdone = false;
+                                            childNeeded = false;
                                         }
                                     }
                                     else if (child.PrimaryFile.SHA1Hash != null)
                                     {
                                         if (SHA1Generator.DefaultInstance.GenerateSHA1Hash(fi.FullName) == child.PrimaryFile.SHA1Hash)
                                         {
-                                            flagnotdone = false;
+                                            childNeeded = false;
                                         }
                                     }
                                     else if (child.PrimaryFile.SHA2Hash != null)
                                     {
                                         if (SHA2Generator.DefaultInstance.GenerateSHA2Hash(fi.FullName) == child.PrimaryFile.SHA2Hash)
                                         {
-                                            flagnotdone = false;
+                                            childNeeded = false;
                                         }
                                     }
                                     else
                                     {
-                                        flagnotdone = true;
+                                        childNeeded = true;
                                     }
                                 }
                                 else
                                 {
-                                    flagnotdone = true;
+                                    childNeeded = true;
                                 }
                             }
                             else if (fi.CreationTime >= metadataFile.CreatedDate)
                             {
-                                flagnotdone = false;
+                                childNeeded = false;
                             }
                             else
                             {
-                                flagnotdone = true;
+                                childNeeded = true;
                             }
                         }
                         else
                         {
-                            flagnotdone = false;
+                            childNeeded = false;
                         }
                     }
-                    if (!flagnotdone)
+                    if (!childNeeded)
                     {
                         updatesInGroup.ChildUpdates.Remove(child);
                     }

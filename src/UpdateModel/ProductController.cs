@@ -31,10 +31,8 @@ namespace Torlalor.UpdateManager.UpdateModel
 		/// already another program locked.)</returns>
 		public static bool LockProduct(string productId)
 		{
-			bool result;
 			Product product = GetProductWithId(productId);
-			result = product.Lock();
-			return result;
+			return product.Lock();
 		}
 		#region accessing properties and functions of this object by other methods
 

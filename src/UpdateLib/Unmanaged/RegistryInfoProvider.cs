@@ -67,8 +67,8 @@ namespace Torlalor.UpdateManager.UpdateLib.Unmanaged
 
         static RegistryInfoProvider()
         {
-            HKEY_LOCAL_MACHINE = new System.UIntPtr(unchecked((uint)0x80000002));
-            HKEY_CURRENT_USER = new System.UIntPtr(unchecked((uint)0x80000001));
+            HKEY_LOCAL_MACHINE = new System.UIntPtr(0x80000002);
+            HKEY_CURRENT_USER = new System.UIntPtr(0x80000001);
         }
     }
 }

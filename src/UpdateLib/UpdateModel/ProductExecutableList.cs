@@ -10,7 +10,7 @@ namespace Torlalor.UpdateManager.UpdateLib.UpdateModel
         [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
         public void SetProductExecutableName(ProductExecutableName ProductExecutableName)
         {
-            (productExecutableNames).Add(ProductExecutableName);
+            productExecutableNames.Add(ProductExecutableName);
         }
 
         [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
