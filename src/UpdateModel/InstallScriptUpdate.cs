@@ -75,13 +75,13 @@ namespace Torlalor.UpdateManager.UpdateModel
                     
                     /* In the simplest case, search for the result value */
                     string setupLine = String.Empty;
-                    string fullText;
+                    string logLine;
                     while (logReader.Peek() >= 0)
                     {
-                        fullText = logReader.ReadLine();
-                        if (fullText.Contains(Constants.ScriptResultCode))
+                        logLine = logReader.ReadLine();
+                        if (logLine.Contains(Constants.ScriptResultCode))
                         {
-                            setupLine = fullText;
+                            setupLine = logLine;
                             break;
                         }
                     }

@@ -44,7 +44,7 @@ namespace Torlalor.UpdateManager.UpdateModel
         /// </summary>
         public PushInformation()
         {
-            PostponeLimit = 0;
+            PostponeLimit = NoPostponeAllowed;
             ForceAfterDate = DateTime.MaxValue;
             NotifyUser = true;
             CompletelySilent = false;

@@ -58,10 +58,7 @@ namespace Torlalor.UpdateManager.Utilities
     {
         public System.Security.Cryptography.SymmetricAlgorithm CreateAesAlgorithm()
         {
-            System.Security.Cryptography.AesCryptoServiceProvider AesCryptoService
-                = new System.Security.Cryptography.AesCryptoServiceProvider();
-
-            return AesCryptoService;
+            return new System.Security.Cryptography.AesCryptoServiceProvider();
         }
     }
 }
