@@ -42,19 +42,19 @@ namespace Torlalor.UpdateManager
                 }
                 StringBuilder sb = new StringBuilder();
                 bool first = true;
-                foreach (string row in values)
+                foreach (string field in values)
                 {
                     if (!first)
                     {
                         sb.Append(',');
                     }
-                    if (row.IndexOfAny(new char[] { '"', ',' }) != -1)
+                    if (field.IndexOfAny(new char[] { '"', ',' }) != -1)
                     {
-                        sb.AppendFormat("\"{0}\"", row.Replace("\"", "\"\""));
+                        sb.AppendFormat("\"{0}\"", field.Replace("\"", "\"\""));
                     }
                     else
                     {
-                        sb.Append(row);
+                        sb.Append(field);
                     }
                     first = false;
                 }
@@ -243,9 +243,9 @@ namespace Torlalor.UpdateManager
                 }
 
                 // create a dynamic list to write it to csv
-                updateRow newUpdate = new updateRow();
+                updateRow rowWriter = new updateRow();
 
-                if (newUpdate != null)
+                if (rowWriter != null)
                 {
                     // Rules updates are not recorded
                     if (update.Type == UpdateType.INSITERulesType)
@@ -300,29 +300,29 @@ namespace Torlalor.UpdateManager
                         location = "Alternate Location";
                     }
 
-                    csvRow lines = new csvRow();
-                    if (lines != null)
+                    csvRow row = new csvRow();
+                    if (row != null)
                     {
                         // adding values
-                        lines.Add(formattedDate);
-                        lines.Add(productName);
+                        row.Add(formattedDate);
+                        row.Add(productName);
 
                         // only for update manager, version to be installed & current version are same. for other products they are different.
                         if (update.Product == ProductTypes.UpdateManager)
                         {
 
-                            lines.Add(update.CurrentProductVersion);
+                            row.Add(update.CurrentProductVersion);
                         }
                         else
                         {
-                            lines.Add(update.VersionToBeInstalled);
+                            row.Add(update.VersionToBeInstalled);
                         }
-                        lines.Add(result);
-                        lines.Add(action);
-                        lines.Add(location);
-                        lines.Add(OperatingSystem());
-                        lines.Add(Locale());
-                        newUpdate.UpdateRowBuilder(lines);
+                        row.Add(result);
+                        row.Add(action);
+                        row.Add(location);
+                        row.Add(OperatingSystem());
+                        row.Add(Locale());
+                        rowWriter.UpdateRowBuilder(row);
                     }
                 }
             }
@@ -422,9 +422,9 @@ namespace Torlalor.UpdateManager
                     scope.Connect();
                     ObjectQuery os = new ObjectQuery("SELECT OSArchitecture FROM Win32_OperatingSystem");
                     ManagementObjectSearcher searcher = new ManagementObjectSearcher(scope, os);
-                    ManagementObjectCollection ocObect = searcher.Get();
+                    ManagementObjectCollection results = searcher.Get();
 
-                    foreach (ManagementObject mob in ocObect)
+                    foreach (ManagementObject mob in results)
                     {
                         if (mob != null)
                             operatingSystem = mob["OSArchitecture"].ToString();

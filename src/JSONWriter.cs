@@ -148,9 +148,8 @@ namespace Torlalor.UpdateManager
 
 		private String getNewJsonFileName()
 		{
-			string s = getComputerSystemProductUUID();
-			string jsonFileName = s.ToUpper() + UpdateManagerConstants.JsonFileNamePrefix + DateTime.Now.ToString(UpdateManagerConstants.JsonFileDatePostfix, CultureInfo.InvariantCulture) + UpdateManagerConstants.JsonFileExtension;
-			return jsonFileName;
+			string uuid = getComputerSystemProductUUID();
+			return uuid.ToUpper() + UpdateManagerConstants.JsonFileNamePrefix + DateTime.Now.ToString(UpdateManagerConstants.JsonFileDatePostfix, CultureInfo.InvariantCulture) + UpdateManagerConstants.JsonFileExtension;
 		}
 
 		/// <summary>
@@ -346,9 +345,7 @@ namespace Torlalor.UpdateManager
 
 				ManagementObject os = searcher.Get().Cast<ManagementObject>().FirstOrDefault();
 
-				string name = os.Properties["Caption"].Value.ToString();
-
-				retVal = name;
+				retVal = os.Properties["Caption"].Value.ToString();
 				return retVal;
 			}
 			catch (Exception)

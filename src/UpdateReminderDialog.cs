@@ -14,7 +14,7 @@ namespace Torlalor.UpdateManager
     {
         private FadeState fadeState;
         private bool mouseInDialog;
-        private int fadeSeconds;
+        private int fadeMilliseconds;
         private static Dictionary<string, TimeSpan> delayOptions;
 
         private System.ComponentModel.IContainer components;
@@ -62,7 +62,7 @@ namespace Torlalor.UpdateManager
             InitializeComponent();
             this.Opacity = 0.0;
             this.fadeState = FadeState.FadingIn;
-            this.fadeSeconds = 0;
+            this.fadeMilliseconds = 0;
             this.mouseInDialog = false;
             this.ExitState = ReminderDialogExitState.Ignored;
             this.SelectedDelay = TimeSpan.FromHours(1);
@@ -111,21 +111,21 @@ namespace Torlalor.UpdateManager
                     this.Opacity = opacity;
                     break;
                 case FadeState.FadingOut:
-                    double opacity2 = this.Opacity - 0.1;
-                    if (opacity2 <= 0.0)
+                    double loweredOpacity = this.Opacity - 0.1;
+                    if (loweredOpacity <= 0.0)
                     {
-                        opacity2 = 0.0;
+                        loweredOpacity = 0.0;
                         this.ExitState = ReminderDialogExitState.Ignored;
                         this.Close();
                     }
-                    this.Opacity = opacity2;
+                    this.Opacity = loweredOpacity;
                     break;
                 case FadeState.Solid:
                     if (!this.mouseInDialog)
                     {
-                        this.fadeSeconds += 50;
+                        this.fadeMilliseconds += 50;
                         // one minute
-                        if (this.fadeSeconds >= 60000)
+                        if (this.fadeMilliseconds >= 60000)
                             this.fadeState = FadeState.FadingOut;
                     }
                     break;

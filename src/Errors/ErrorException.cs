@@ -133,11 +133,8 @@ namespace Torlalor.UpdateManager.Errors
         /// <returns> A string containing the stack trace.</returns>
         public override string ToString()
         {
-            string errorAndMessage =
-                "Error Number: " + ErrorNumber.ToString(CultureInfo.InvariantCulture) + Environment.NewLine +
+            return "Error Number: " + ErrorNumber.ToString(CultureInfo.InvariantCulture) + Environment.NewLine +
                 base.ToString();
-
-            return errorAndMessage;
         }
 
         /// <summary>
