@@ -145,8 +145,7 @@ namespace Torlalor.UpdateManager
             {
                 if (!IsInvalid)
                 {
-                    NativeCredential credential = (NativeCredential)Marshal.PtrToStructure(handle, typeof(NativeCredential));
-                    return credential;
+                    return (NativeCredential)Marshal.PtrToStructure(handle, typeof(NativeCredential));
                 }
                 throw new InvalidOperationException("Invalid CriticalHandle!");
             }

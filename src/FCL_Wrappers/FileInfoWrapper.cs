@@ -5,48 +5,48 @@ namespace Torlalor.UpdateManager.FCL_Wrappers
 {
     public class FileInfoWrapper : IFileInfo
     {
-        FileInfo _fileInfowrapper;
+        FileInfo _fileInfo;
         public FileInfoWrapper(string fileName)
         {
-            _fileInfowrapper  = new FileInfo(fileName);
+            _fileInfo  = new FileInfo(fileName);
         }
 
         // delete the instance.
         public void Delete()
         {
-            _fileInfowrapper.Delete();
+            _fileInfo.Delete();
         }
 
         public bool  Exists
         {
-          get { return _fileInfowrapper.Exists; }
+          get { return _fileInfo.Exists; }
 
         }
 
         public long Length
         {
-            get { return _fileInfowrapper.Length; }
+            get { return _fileInfo.Length; }
         }
 
         public string DirectoryName
         {
-            get { return _fileInfowrapper.DirectoryName; }
+            get { return _fileInfo.DirectoryName; }
             
         }
 
         public DateTime CreationTime
         {
-            get { return _fileInfowrapper.CreationTime; }
+            get { return _fileInfo.CreationTime; }
         }
 
         public DateTime LastWriteTime
         {
-            get { return _fileInfowrapper.LastWriteTime; }
+            get { return _fileInfo.LastWriteTime; }
         }
 
         public string FullName
         {
-            get { return _fileInfowrapper.FullName; }
+            get { return _fileInfo.FullName; }
         }
     }
 }

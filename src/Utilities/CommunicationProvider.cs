@@ -19,15 +19,15 @@ namespace Torlalor.UpdateManager.Utilities
         }
 
         #region ' ICommunicationProvider Members '
-        static ProxyInfo proxy = new ProxyInfo("", "", Cryption.Crypt("", 15), -1);
+        static ProxyInfo proxy = new ProxyInfo("", "", Cryption.Crypt("", 15), ProxyInfo.NoPortDefined);
 
         public static bool ConnectedToInternet
         {
             [MethodImpl(MethodImplOptions.NoInlining)]
             get
             {
-                int flag;
-                return DllImports.InternetGetConnectedState(out flag, 0);
+                int connectionFlags;
+                return DllImports.InternetGetConnectedState(out connectionFlags, 0);
             }
         }
 
@@ -434,8 +434,7 @@ namespace Torlalor.UpdateManager.Utilities
             bool isAlive = false;
             Uri uri = new Uri(url);
             string formatString = IIdsWebRequest.Default.CommunicationProvider_FormatString;
-            string hostString = string.Format(System.Globalization.CultureInfo.InvariantCulture, formatString, uri.Host);
-            string pingHost = hostString;
+            string pingHost = string.Format(System.Globalization.CultureInfo.InvariantCulture, formatString, uri.Host);
             Ping pingSender = new Ping();
 
             try

@@ -56,8 +56,7 @@ namespace Torlalor.UpdateManager.Utilities
                     {
                         string strCulture = xmlReader.ReadString();
 
-                        CultureInfo infoCulture = new CultureInfo(strCulture);
-                        info = infoCulture;
+                        info = new CultureInfo(strCulture);
                     }
                 }
                     
@@ -136,11 +135,7 @@ namespace Torlalor.UpdateManager.Utilities
 
         public static string GetErrorDescription(Enum errorEnumValue)
         {
-            string errorDescription;
-
-            errorDescription = GetErrorDescription((int)Convert.ToInt32(errorEnumValue, CultureInfo.InvariantCulture));
-
-            return errorDescription;
+            return GetErrorDescription(Convert.ToInt32(errorEnumValue, CultureInfo.InvariantCulture));
         }
 
         public static string GetErrorDescription(int errorCode)
@@ -156,11 +151,11 @@ namespace Torlalor.UpdateManager.Utilities
                         CreateResourceManagerObject();
                     }
 
-                    errorDescription = m_resourceManagerObject.GetString(errorCode.ToString((IFormatProvider)CultureInfo.InvariantCulture), CurrentCulture);
+                    errorDescription = m_resourceManagerObject.GetString(errorCode.ToString(CultureInfo.InvariantCulture), CurrentCulture);
                 } 
                 catch (Exception exception)
                 {
-                    Logger.DefaultInstance.TryLog(null, LogMessages.GetLogMessage("Error description not found for error code ") + errorCode.ToString((IFormatProvider)CultureInfo.InvariantCulture));
+                    Logger.DefaultInstance.TryLog(null, LogMessages.GetLogMessage("Error description not found for error code ") + errorCode.ToString(CultureInfo.InvariantCulture));
                     Logger.DefaultInstance.TryLog(null, exception);
                     errorDescription = string.Empty;
                 }
@@ -171,11 +166,7 @@ namespace Torlalor.UpdateManager.Utilities
 
         public static string GetErrorDetails(Enum errorEnumValue)
         {
-            string errorDetails;
-
-            errorDetails = GetErrorDetails((int)Convert.ToInt32(errorEnumValue, CultureInfo.InvariantCulture));
-
-            return errorDetails;
+            return GetErrorDetails(Convert.ToInt32(errorEnumValue, CultureInfo.InvariantCulture));
         }
 
         public static string GetErrorDetails(int errorCode)
@@ -191,17 +182,17 @@ namespace Torlalor.UpdateManager.Utilities
                         CreateResourceManagerObject();
                     }
 
-                    errorDetails = m_resourceManagerObject.GetString(errorCode.ToString((IFormatProvider)CultureInfo.InvariantCulture) + " Details", CurrentCulture);
+                    errorDetails = m_resourceManagerObject.GetString(errorCode.ToString(CultureInfo.InvariantCulture) + " Details", CurrentCulture);
                 }
                 catch (Exception exception)
                 {
-                    Logger.DefaultInstance.TryLog(null, LogMessages.GetLogMessage("Error details not found for error code ") + errorCode.ToString((IFormatProvider)CultureInfo.InvariantCulture));
+                    Logger.DefaultInstance.TryLog(null, LogMessages.GetLogMessage("Error details not found for error code ") + errorCode.ToString(CultureInfo.InvariantCulture));
                     Logger.DefaultInstance.TryLog(null, exception);
 
                     try
                     {
                         errorDetails = Localization.Strings.ErrorDetailsNotFoundText;
-                        errorDetails = string.Format((IFormatProvider)CultureInfo.InvariantCulture, errorDetails, errorCode);
+                        errorDetails = string.Format(CultureInfo.InvariantCulture, errorDetails, errorCode);
                     }
                     catch
                     {

@@ -25,7 +25,7 @@ namespace Torlalor.UpdateManager.Utilities
         /// <summary>
         /// True while the logger is open.
         /// </summary>
-        private bool firstUpdate;
+        private bool loggerOpen;
 
         /// <summary>
         /// Tells how many times OpenLogger has been called.
@@ -56,12 +56,12 @@ namespace Torlalor.UpdateManager.Utilities
         /// </summary>
         public bool FlushEveryEntry { get; set; } = false;        
 
-        private LoggerSettings LoadAppSettings<LoggerSettings>(string configFilePath)
+        private TSettings LoadAppSettings<TSettings>(string configFilePath)
         {
-            System.Xml.Serialization.XmlSerializer serializer = new System.Xml.Serialization.XmlSerializer(typeof(LoggerSettings));
+            System.Xml.Serialization.XmlSerializer serializer = new System.Xml.Serialization.XmlSerializer(typeof(TSettings));
             using (System.IO.FileStream fs = new System.IO.FileStream(configFilePath, System.IO.FileMode.Open, System.IO.FileAccess.Read))
             {
-                return (LoggerSettings)serializer.Deserialize(fs);
+                return (TSettings)serializer.Deserialize(fs);
             }
         }
 
@@ -75,7 +75,7 @@ namespace Torlalor.UpdateManager.Utilities
             System.IO.FileInfo fi = new System.IO.FileInfo(UpdateManagerConstants.SettingsFilePath);
             if (fi.Exists)
             {
-                loggerSettings = (LoggerSettings)this.LoadAppSettings<LoggerSettings>(UpdateManagerConstants.SettingsFilePath);
+                loggerSettings = this.LoadAppSettings<LoggerSettings>(UpdateManagerConstants.SettingsFilePath);
             }
             else
             {
@@ -298,12 +298,12 @@ namespace Torlalor.UpdateManager.Utilities
                         System.Diagnostics.Trace.Listeners.Add(new System.Diagnostics.ConsoleTraceListener());
                     }
 
-                    System.Diagnostics.Trace.WriteLine(Cryption.Crypt(@"*",13));
-                    System.Diagnostics.Trace.WriteLine(Cryption.Crypt(@"* SOFTWARE UPDATE MANAGER - DEBUG LOG",13));
-                    System.Diagnostics.Trace.WriteLine(Cryption.Crypt(@"* Log Date: " + System.DateTime.Now,13));
-                    System.Diagnostics.Trace.WriteLine(Cryption.Crypt(@"*",13));
+                    System.Diagnostics.Trace.WriteLine(Cryption.Crypt(@"*",UpdateManagerConstants.SeedValue));
+                    System.Diagnostics.Trace.WriteLine(Cryption.Crypt(@"* SOFTWARE UPDATE MANAGER - DEBUG LOG",UpdateManagerConstants.SeedValue));
+                    System.Diagnostics.Trace.WriteLine(Cryption.Crypt(@"* Log Date: " + System.DateTime.Now,UpdateManagerConstants.SeedValue));
+                    System.Diagnostics.Trace.WriteLine(Cryption.Crypt(@"*",UpdateManagerConstants.SeedValue));
 
-                    firstUpdate = true;
+                    loggerOpen = true;
                 }
                 openLoggers++;
             }
@@ -329,7 +329,7 @@ namespace Torlalor.UpdateManager.Utilities
                 // Also completely anihilate the trace logging facility.
                 if (0 >= openLoggers)
                 {
-                    firstUpdate = false;
+                    loggerOpen = false;
                     System.Diagnostics.Trace.Close();
                 }
             }
@@ -350,7 +350,7 @@ namespace Torlalor.UpdateManager.Utilities
                 string name = sender == null ? "No Sender Specified" : sender.GetType().Name;
                 string output = date + "::" + name + "::" + message;
                 // The message is encrypted before output.
-                System.Diagnostics.Trace.WriteLine(Cryption.Crypt(output,13));
+                System.Diagnostics.Trace.WriteLine(Cryption.Crypt(output,UpdateManagerConstants.SeedValue));
 
                 if (this.FlushEveryEntry)
                 {
@@ -389,7 +389,7 @@ namespace Torlalor.UpdateManager.Utilities
             {
 
                 bool returnValue;
-                if (this.firstUpdate == true)
+                if (this.loggerOpen == true)
                 {
                     try
                     {

@@ -26,8 +26,7 @@ namespace Torlalor.UpdateManager.Utilities
         public string GenerateMD5Hash(string fileName)
         {
             System.IntPtr ptrReturnString = displayMD5(fileName);
-            string returnString = Marshal.PtrToStringAnsi(ptrReturnString);
-            return returnString;
+            return Marshal.PtrToStringAnsi(ptrReturnString);
         }
     }
 }

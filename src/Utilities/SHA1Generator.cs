@@ -73,57 +73,57 @@ namespace Torlalor.UpdateManager.Utilities
                 catch (ArgumentOutOfRangeException ex)
                 {
                     Logger.DefaultInstance.TryLog(this, ex);
-                    return ex.ToString(); ;
+                    return ex.ToString();
                 }
                 catch (ArgumentNullException ex)
                 {
                     Logger.DefaultInstance.TryLog(this, ex);
-                    return ex.ToString(); ;
+                    return ex.ToString();
                 }
                 catch (ArgumentException ex)
                 {
                     Logger.DefaultInstance.TryLog(this, ex);
-                    return ex.ToString(); ;
+                    return ex.ToString();
                 }
                 catch (PathTooLongException ex)
                 {
                     Logger.DefaultInstance.TryLog(this, ex);
-                    return ex.ToString(); ;
+                    return ex.ToString();
                 }
                 catch (DirectoryNotFoundException ex)
                 {
                     Logger.DefaultInstance.TryLog(this, ex);
-                    return ex.ToString(); ;
+                    return ex.ToString();
                 }
                 catch (UnauthorizedAccessException ex)
                 {
                     Logger.DefaultInstance.TryLog(this, ex);
-                    return ex.ToString(); ;
+                    return ex.ToString();
                 }
                 catch (FileNotFoundException ex)
                 {
                     Logger.DefaultInstance.TryLog(this, ex);
-                    return ex.ToString(); ;
+                    return ex.ToString();
                 }
                 catch (NotSupportedException ex)
                 {
                     Logger.DefaultInstance.TryLog(this, ex);
-                    return ex.ToString(); ;
+                    return ex.ToString();
                 }
                 catch (IOException ex)
                 {
                     Logger.DefaultInstance.TryLog(this, ex);
-                    return ex.ToString(); ;
+                    return ex.ToString();
                 }
                 catch (ObjectDisposedException ex)
                 {
                     Logger.DefaultInstance.TryLog(this, ex);
-                    return ex.ToString(); ;
+                    return ex.ToString();
                 }
                 catch (Exception ex)
                 {
                     Logger.DefaultInstance.TryLog(this, ex);
-                    return ex.ToString(); ;
+                    return ex.ToString();
                 }
                 finally
                 {
@@ -202,57 +202,57 @@ namespace Torlalor.UpdateManager.Utilities
                 catch (ArgumentOutOfRangeException ex)
                 {
                     Logger.DefaultInstance.TryLog(this, ex);
-                    return ex.ToString(); ;
+                    return ex.ToString();
                 }
                 catch (ArgumentNullException ex)
                 {
                     Logger.DefaultInstance.TryLog(this, ex);
-                    return ex.ToString(); ;
+                    return ex.ToString();
                 }
                 catch (ArgumentException ex)
                 {
                     Logger.DefaultInstance.TryLog(this, ex);
-                    return ex.ToString(); ;
+                    return ex.ToString();
                 }
                 catch (PathTooLongException ex)
                 {
                     Logger.DefaultInstance.TryLog(this, ex);
-                    return ex.ToString(); ;
+                    return ex.ToString();
                 }
                 catch (DirectoryNotFoundException ex)
                 {
                     Logger.DefaultInstance.TryLog(this, ex);
-                    return ex.ToString(); ;
+                    return ex.ToString();
                 }
                 catch (UnauthorizedAccessException ex)
                 {
                     Logger.DefaultInstance.TryLog(this, ex);
-                    return ex.ToString(); ;
+                    return ex.ToString();
                 }
                 catch (FileNotFoundException ex)
                 {
                     Logger.DefaultInstance.TryLog(this, ex);
-                    return ex.ToString(); ;
+                    return ex.ToString();
                 }
                 catch (NotSupportedException ex)
                 {
                     Logger.DefaultInstance.TryLog(this, ex);
-                    return ex.ToString(); ;
+                    return ex.ToString();
                 }
                 catch (IOException ex)
                 {
                     Logger.DefaultInstance.TryLog(this, ex);
-                    return ex.ToString(); ;
+                    return ex.ToString();
                 }
                 catch (ObjectDisposedException ex)
                 {
                     Logger.DefaultInstance.TryLog(this, ex);
-                    return ex.ToString(); ;
+                    return ex.ToString();
                 }
                 catch (Exception ex)
                 {
                     Logger.DefaultInstance.TryLog(this, ex);
-                    return ex.ToString(); ;
+                    return ex.ToString();
                 }
                 finally
                 {
