@@ -231,8 +231,9 @@ namespace Torlalor.UpdateManager.UpdateModel
         {
             string outputXml = string.Empty;
 
-            _DLLHandle = DllImports.LoadLibrary(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ProgramFilesX86),
-                                                              UpdateManagerConstants.CDDecryptDLLRelativePath));
+            if (_DLLHandle == IntPtr.Zero)
+                _DLLHandle = DllImports.LoadLibrary(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ProgramFilesX86),
+                                                                  UpdateManagerConstants.CDDecryptDLLRelativePath));
 
             // If the decrypted file is already exist in Settings folder, delete it to avoid sharing violation exceptions...
             if (System.IO.File.Exists(Path.Combine(
@@ -259,12 +260,18 @@ namespace Torlalor.UpdateManager.UpdateModel
                                                         UpdateManagerConstants.SettingsFolder,
                                                         Path.GetFileName(inputFilePath)));
 
-                outputXml = reader.ReadToEnd();
-                reader.Close();
+                try
+                {
+                    outputXml = reader.ReadToEnd();
+                }
+                finally
+                {
+                    reader.Close();
 
-                File.Delete(Path.Combine(
-                                    UpdateManagerConstants.SettingsFolder,
-                                    Path.GetFileName(inputFilePath)));
+                    File.Delete(Path.Combine(
+                                        UpdateManagerConstants.SettingsFolder,
+                                        Path.GetFileName(inputFilePath)));
+                }
 
                 // Check whether the XML signature is valid (declined updates do not have...)
                 // Needed only for ded and def files as we include signature for only these two file...

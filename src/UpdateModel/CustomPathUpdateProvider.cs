@@ -189,16 +189,23 @@ namespace Torlalor.UpdateManager.UpdateModel
             }
 
             string plainText = string.Empty;
-            _DLLHandle = DllImports.LoadLibrary(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ProgramFilesX86), StringIndex.SltUtilPath));
+            if (_DLLHandle == IntPtr.Zero)
+                _DLLHandle = DllImports.LoadLibrary(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ProgramFilesX86), StringIndex.SltUtilPath));
             //Copying file into Settings Folder need to decrypt the files
             File.Copy(filePath, Path.Combine(UpdateManagerConstants.SettingsFolder, Path.GetFileName(filePath)), true);
             //Decrypt the copied file in the working directory
             if (DllImports.FileDecrypt(Path.Combine(SettingsFolder, Path.GetFileName(filePath)), out plainText) == 0)
             {
                 StreamReader reader = File.OpenText(Path.Combine(SettingsFolder, Path.GetFileName(filePath)));
-                plainText = reader.ReadToEnd();
-                reader.Close();
-                File.Delete(Path.Combine(UpdateManagerConstants.SettingsFolder, Path.GetFileName(filePath)));
+                try
+                {
+                    plainText = reader.ReadToEnd();
+                }
+                finally
+                {
+                    reader.Close();
+                    File.Delete(Path.Combine(UpdateManagerConstants.SettingsFolder, Path.GetFileName(filePath)));
+                }
                 string[] pathParts = null;
                 string fileName = null;
 

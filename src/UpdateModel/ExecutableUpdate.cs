@@ -138,8 +138,12 @@ namespace Torlalor.UpdateManager.UpdateModel
             Utilities.Logger.DefaultInstance.TryLog(null, LogMessages.GetLogMessage(LogMessageIdAlpha.DeleteFilesAndFolders) + target_dir);
             DirectoryInfo ParentDirectoryInfo = new DirectoryInfo(target_dir);
 
-            // Remove Read-Only attribute from Parent directory
+            // Remove Read-Only attribute from Parent directory and everything in it
             ParentDirectoryInfo.Attributes = ParentDirectoryInfo.Attributes & ~FileAttributes.ReadOnly;
+            foreach (FileSystemInfo info in ParentDirectoryInfo.GetFileSystemInfos("*", SearchOption.AllDirectories))
+            {
+                info.Attributes = info.Attributes & ~FileAttributes.ReadOnly;
+            }
 
             // Delete Parent Directory
             ParentDirectoryInfo.Delete(true);

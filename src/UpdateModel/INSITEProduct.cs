@@ -793,7 +793,7 @@ namespace Torlalor.UpdateManager.UpdateModel
                     CultureInfo info = new CultureInfo(culture);
                     languageStr = info.TextInfo.LCID.ToString(CultureInfo.InvariantCulture);
                 }
-                catch (ArgumentNullException)
+                catch (ArgumentException)
                 {
                     languageStr = "1033";
                 }
@@ -920,7 +920,10 @@ namespace Torlalor.UpdateManager.UpdateModel
                     case UpdateType.InstallScriptServicePackUpdate:
                     case UpdateType.InstallScriptUpdate:
                         InstallShieldLanguageId langId;
-                        langId = (InstallShieldLanguageId)Enum.Parse(typeof(InstallShieldLanguageId), GetInstalledLanguage().ToUpper());
+                        if (!Enum.TryParse(GetInstalledLanguage().ToUpper(), out langId))
+                        {
+                            langId = InstallShieldLanguageId.EN;
+                        }
                         string language = ((int)langId).ToString(CultureInfo.InvariantCulture);
                         InstallScriptUpdate installShieldUpdate = retVal as InstallScriptUpdate;
                         if (installShieldUpdate == null)
@@ -934,10 +937,10 @@ namespace Torlalor.UpdateManager.UpdateModel
                     case UpdateType.MsiBasedUpdate:
                         MsiUpdate msiUpdateInstall = new MsiUpdate(retVal as ExecutableUpdate);
                         string msiInstallArguments = msiUpdateInstall.InstallArguments;
-                        msiInstallArguments = " /l*v \"" + GetInstallShieldLanguageString() + "\" " + msiInstallArguments;
+                        msiInstallArguments = " /l*v \"" + UpdateManagerConstants.DownloadDirectory + UpdateManagerConstants.ProductSetupLogFilename + "\" " + msiInstallArguments;
                         msiUpdateInstall.InstallArguments = msiInstallArguments;
                         retVal = msiUpdateInstall;
-                        CommandLineProcesser.Process(msiUpdateInstall);
+                        CommandLineProcesser.Process(msiUpdateInstall, GetInstallShieldLanguageString());
                         break;
                     case UpdateType.MsiBasedFeaturePackUpdate:
                     case UpdateType.MsiBasedServicePackUpdate:

@@ -240,8 +240,9 @@ namespace Torlalor.UpdateManager.UpdateModel
             {
                 try
                 {
-                    _DLLHandle = DllImports.LoadLibrary(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ProgramFilesX86),
-                        UpdateManagerConstants.CDDecryptDLLRelativePath));
+                    if (_DLLHandle == IntPtr.Zero)
+                        _DLLHandle = DllImports.LoadLibrary(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ProgramFilesX86),
+                            UpdateManagerConstants.CDDecryptDLLRelativePath));
 
                     WebException innerException = new WebException();
 
@@ -263,9 +264,15 @@ namespace Torlalor.UpdateManager.UpdateModel
                                 // Dll for def file...
                                 DllImports.FileDecrypt(localPath, out outputXml);
                                 StreamReader reader = File.OpenText(localPath);
-                                outputXml = reader.ReadToEnd();
-                                reader.Close();
-                                File.Delete(localPath);
+                                try
+                                {
+                                    outputXml = reader.ReadToEnd();
+                                }
+                                finally
+                                {
+                                    reader.Close();
+                                    File.Delete(localPath);
+                                }
                             }
                             else
                             {

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Linq;
 
 /* This class encapsulates a program update that contains updates within it. For example, the "Flash Files" updater. */
 
@@ -63,7 +64,7 @@ namespace Torlalor.UpdateManager.UpdateModel
 			{
 				ParentUpdate cast = obj as ParentUpdate;
 				if (base.Equals(obj) &&
-					cast.ChildUpdates == this.ChildUpdates)
+					(cast.ChildUpdates == this.ChildUpdates || (cast.ChildUpdates != null && this.ChildUpdates != null && cast.ChildUpdates.SequenceEqual(this.ChildUpdates))))
 				{
 					return true;
 				}

@@ -167,7 +167,7 @@ namespace Torlalor.UpdateManager.UpdateModel
         /// <returns>A hash code for the current object.</returns>
         public override int GetHashCode()
         {
-            return base.GetHashCode();
+            return PostponeLimit ^ ForceAfterDate.GetHashCode() ^ NotifyUser.GetHashCode() ^ CompletelySilent.GetHashCode();
         }
 
         #endregion

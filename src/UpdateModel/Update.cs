@@ -71,6 +71,7 @@ namespace Torlalor.UpdateManager.UpdateModel
                 IsPrerequisite = template.IsPrerequisite;
                 RestartRequired = template.RestartRequired;
                 Description = template.Description;
+                UpdateResult = template.UpdateResult;
                 DownloadResult = template.DownloadResult;
                 Type = template.Type;
                 LocalDirectory = template.LocalDirectory;
@@ -389,14 +390,14 @@ namespace Torlalor.UpdateManager.UpdateModel
                         string[] targetVersions = version.Split(new char[] { '.' });
                         string[] currentVersions = installedProductVersion.Split(new char[] { '.' });
 
-                        for (int count = 0; count < installedProductVersion.Length; count++)
+                        for (int count = 0; count < targetVersions.Length; count++)
                         {
                             if (targetVersions[count] == "*")
                             {
                                 appliesToTargetProduct = true;
                                 break;
                             }
-                            else if (currentVersions[count] == targetVersions[count])
+                            else if (count < currentVersions.Length && currentVersions[count] == targetVersions[count])
                             {
                                 appliesToTargetProduct = true;
                             }
@@ -543,20 +544,22 @@ namespace Torlalor.UpdateManager.UpdateModel
         /// <returns> Integer</returns>
         public override int GetHashCode()
         {
-            int hashCode = Description.GetHashCode();
-            if (PrimaryFile != null)
-                hashCode += PrimaryFile.Size.GetHashCode();
+            int hashCode = Description == null ? 0 : Description.GetHashCode();
+            foreach (FileInformation file in Files)
+            {
+                hashCode += file.Size.GetHashCode();
 
-            if (PrimaryFile != null && PrimaryFile.MD5Hash != null)
-            {
-                hashCode += PrimaryFile.MD5Hash.GetHashCode();
+                if (file.MD5Hash != null)
+                {
+                    hashCode += file.MD5Hash.GetHashCode();
+                }
+                else if (file.SHA1Hash != null)
+                {
+                    hashCode += file.SHA1Hash.GetHashCode();
+                }
+                else if (file.SHA2Hash != null)
+                    hashCode += file.SHA2Hash.GetHashCode();
             }
-            else if (PrimaryFile != null && PrimaryFile.SHA1Hash != null)
-            {
-                hashCode += PrimaryFile.SHA1Hash.GetHashCode();
-            }
-            else if ((PrimaryFile != null) && (PrimaryFile.SHA2Hash != null))
-                hashCode += PrimaryFile.SHA2Hash.GetHashCode();
             return hashCode;
         }
 

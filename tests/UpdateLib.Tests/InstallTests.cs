@@ -89,15 +89,17 @@ namespace UpdateLib.Tests
         [Fact]
         public void OnInstalled_DeletesDownloadedFilesOnlyAfterASuccessfulInstall()
         {
-            string success = TestFiles.NewFolder(), failure = TestFiles.NewFolder(), keep = TestFiles.NewFolder();
+            string success = TestFiles.NewFolder(), failure = TestFiles.NewFolder(), keep = TestFiles.NewFolder(), copiedFailure = TestFiles.NewFolder();
 
             Downloaded(new Update(), success, UpdateResult.Success).OnInstalled();
             Downloaded(new Update(), failure, UpdateResult.FileNotFound).OnInstalled();
             Downloaded(new Update(), keep, UpdateResult.Success, false).OnInstalled();
+            new Update(Downloaded(new Update(), copiedFailure, UpdateResult.FileNotFound)).OnInstalled();
 
             Assert.False(File.Exists(Path.Combine(success, "file.bin")));
             Assert.True(File.Exists(Path.Combine(failure, "file.bin")));
             Assert.True(File.Exists(Path.Combine(keep, "file.bin")));
+            Assert.True(File.Exists(Path.Combine(copiedFailure, "file.bin")));
         }
 
         [Fact]
@@ -173,6 +175,7 @@ namespace UpdateLib.Tests
             Assert.False(update.TargetProductUpdateApplies(targets, "3.3.0.0"));
             Assert.False(update.TargetProductUpdateApplies(targets, "4.2.0.0"));
             Assert.False(update.TargetProductUpdateApplies("12.0.0.0", "2.0.0.0"));
+            Assert.False(update.TargetProductUpdateApplies("4.1.2.*", "4.1"));
         }
 
         [Fact]
@@ -205,6 +208,17 @@ namespace UpdateLib.Tests
             Assert.Equal(WithFile("AAA").GetHashCode(), WithFile("AAA").GetHashCode());
             Assert.NotEqual(WithFile("AAA"), WithFile("BBB"));
             Assert.NotEqual(WithFile("AAA").GetHashCode(), WithFile("BBB").GetHashCode());
+
+            Update first = WithFile("AAA"), second = WithFile("AAA");
+            first.Files.Add(new FileInformation { MD5Hash = "CCC", Size = 3, Location = "b.txt" });
+            second.Files.Add(new FileInformation { MD5Hash = "CCC", Size = 3, Location = "b.txt" });
+            second.PrimaryFile = second.Files[1];
+            Assert.Equal(first, second);
+            Assert.Equal(first.GetHashCode(), second.GetHashCode());
+            Assert.Equal(new Update { Description = null }.GetHashCode(), new Update { Description = null }.GetHashCode());
+            Assert.Equal(new ParentUpdate { ChildUpdates = { WithFile("AAA") } }, new ParentUpdate { ChildUpdates = { WithFile("AAA") } });
+            Assert.NotEqual(new ParentUpdate { ChildUpdates = { WithFile("AAA") } }, new ParentUpdate { ChildUpdates = { WithFile("BBB") } });
+            Assert.Equal(new PushInformation { PostponeLimit = 2 }.GetHashCode(), new PushInformation { PostponeLimit = 2 }.GetHashCode());
         }
     }
 }

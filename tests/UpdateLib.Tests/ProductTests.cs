@@ -33,7 +33,7 @@ namespace UpdateLib.Tests
         private static GenericProduct RegistryViewer(string runningIdentifiers = "")
         {
             return Viewer("<ProductRegistryPath><KeyPath>" + ViewerKey + "</KeyPath></ProductRegistryPath><ProductPathKeyName>Version</ProductPathKeyName>" +
-                "<ExecutableName>Viewer.exe</ExecutableName>\n<ProductVersionDetection>1</ProductVersionDetection>\n", runningIdentifiers);
+                "<ExecutableName>Viewer.exe</ExecutableName><ProductVersionDetection>1</ProductVersionDetection>", runningIdentifiers);
         }
 
         private static Update ViewerUpdate(string currentVersion = "", string targetVersion = "")
@@ -97,7 +97,7 @@ namespace UpdateLib.Tests
             File.WriteAllText(Path.Combine(root, "ETS", "plugins", "same.bin"), "12345");
             try
             {
-                GenericProduct product = Viewer("<ProductVersionDetection>2</ProductVersionDetection>\n<EnvironmentVariable>2</EnvironmentVariable>\n<RelativeFilePath>TorlalorTest/ETS/Viewer.exe</RelativeFilePath>");
+                GenericProduct product = Viewer("<ProductVersionDetection>2</ProductVersionDetection><EnvironmentVariable>2</EnvironmentVariable><RelativeFilePath>TorlalorTest/ETS/Viewer.exe</RelativeFilePath>");
                 Update changed = NewFileUpdate("new.bin", 5, "ABC"), same = NewFileUpdate("same.bin", 5, HashOf("12345")), patched = NewFileUpdate("same.bin", 5, HashOf("54321"));
 
                 Assert.True(product.IsInstalled());
@@ -151,7 +151,7 @@ namespace UpdateLib.Tests
             private readonly TestRegistryKey folderKey;
             private readonly TestRegistryKey languageKey;
 
-            public INSITEInstall(string versionXml)
+            public INSITEInstall(string versionXml, string language = "EN")
             {
                 Folder = TestFiles.NewFolder();
                 if (versionXml != null)
@@ -159,14 +159,17 @@ namespace UpdateLib.Tests
                     TestFiles.WriteCoded(Folder + @"\Version.xml", versionXml);
                 }
                 folderKey = new TestRegistryKey(INSITEKey, "InstallPath", Folder);
-                languageKey = new TestRegistryKey(INSITEKey + @"\Settings", "Language", "EN");
+                if (language != null)
+                {
+                    languageKey = new TestRegistryKey(INSITEKey + @"\Settings", "Language", language);
+                }
             }
 
             public string Folder { get; }
 
             public void Dispose()
             {
-                languageKey.Dispose();
+                languageKey?.Dispose();
                 folderKey.Dispose();
             }
         }
@@ -234,8 +237,10 @@ namespace UpdateLib.Tests
             fis.PrimaryFile = new FileInformation { FileName = "fis.dat" };
             var script = new ExecutableUpdate(INSITEUpdate(UpdateType.InstallScriptUpdate, "8.1.*")) { InstallArguments = "/l%LANGUAGE% /f2%SETUPLOG%" };
             var patched = new FileUpdate(INSITEUpdate(UpdateType.FileUpdateType)) { PrimaryFile = new FileInformation { FileName = "patched.dat", Size = 5, MD5Hash = HashOf("12345") } };
+            var msi = new ExecutableUpdate(INSITEUpdate(UpdateType.MsiBasedUpdate, "8.1.*")) { InstallArguments = "TRANSFORMS=:%LANGUAGE%.mst" };
+            string msiArguments = " /l*v \"" + UpdateManagerConstants.DownloadDirectory + UpdateManagerConstants.ProductSetupLogFilename + "\" TRANSFORMS=:1033.mst";
 
-            List<Update> list;
+            List<Update> list, noLanguage, polish;
             string installedFile, patchedFile;
             using (INSITEInstall install = new INSITEInstall(INSITEVersion))
             {
@@ -252,6 +257,14 @@ namespace UpdateLib.Tests
                     File.Delete(patchedFile);
                 }
             }
+            using (new INSITEInstall(INSITEVersion, null))
+            {
+                noLanguage = new INSITEProduct().BuildUpdateList(new Update[] { script }, UpdateLocation.Internet).ToList();
+            }
+            using (new INSITEInstall(INSITEVersion, "PO"))
+            {
+                polish = new INSITEProduct().BuildUpdateList(new Update[] { msi }, UpdateLocation.Internet).ToList();
+            }
 
             var scriptUpdate = Assert.IsType<InstallScriptUpdate>(list[0]);
             Assert.Equal("/l1033 /f2" + UpdateManagerConstants.DownloadDirectory + "Setup.log", scriptUpdate.InstallArguments);
@@ -265,6 +278,8 @@ namespace UpdateLib.Tests
             Assert.Equal(installedFile, child.DestinationFilename);
             Assert.Contains("Fuel system", child.Description);
             Assert.StartsWith("{\\rtf", child.Description);
+            Assert.Equal(scriptUpdate.InstallArguments, Assert.IsType<InstallScriptUpdate>(Assert.Single(noLanguage)).InstallArguments);
+            Assert.Equal(msiArguments, Assert.IsType<MsiUpdate>(Assert.Single(polish)).InstallArguments);
         }
 
         [Fact]

@@ -54,6 +54,12 @@ namespace UpdateLib.Tests
             var zip = Assert.IsType<ZipFileInformation>(fileUpdate.PrimaryFile);
             Assert.Equal("rt.dll", zip.ZipPrimaryFileName);
             Assert.Equal("xyz", zip.ZipPassword);
+
+            string compact = @"<Package><Update type=""GenericProduct"" product=""{P}""><UpdateItem id=""C""><UpdateType>8</UpdateType><InstallArguments>/qn</InstallArguments>" +
+                "<OSCompatibility>0</OSCompatibility><Name>Compact</Name></UpdateItem></Update></Package>";
+            var compactUpdate = Assert.IsType<ExecutableUpdate>(Assert.Single(XmlParserManager.ParseUpdates(compact)));
+            Assert.Equal("/qn", compactUpdate.InstallArguments);
+            Assert.Equal("Compact", compactUpdate.Name);
         }
 
         [Fact]
@@ -111,6 +117,8 @@ namespace UpdateLib.Tests
             Assert.Equal("Maintenance tonight", UpdateProvider.Message);
             Assert.Equal("Ten", Assert.Single(UpdateDefinitionsXmlParser.GetUpdateDefinitions(Sections("9.0.0.0", "Nine", "10.0.0.0", "Ten"))).ProductName);
             Assert.Equal("Three", Assert.Single(UpdateDefinitionsXmlParser.GetUpdateDefinitions(Sections("1.0.0", "Three", "3.*", "New"))).ProductName);
+            Assert.Equal("", UpdateProvider.Message);
+            Assert.Equal("Two", Assert.Single(UpdateDefinitionsXmlParser.GetUpdateDefinitions(Sections("2.0", "Two", "2.0.0.0", "Four"))).ProductName);
         }
 
         private static string Sections(params string[] versionsAndProducts)

@@ -435,10 +435,10 @@ namespace Torlalor.UpdateManager.UpdateModel.Xml
                             productRegistriesInfo.ExecutableName = xmlReaderSubtree.ReadString();
                             break;
                         case UpdateManagerConstants.ProductVersionDetection:
-                            productRegistriesInfo.ProductVersionDetection = (CheckType)xmlReaderSubtree.ReadElementContentAsInt();
+                            productRegistriesInfo.ProductVersionDetection = (CheckType)XmlConvert.ToInt32(xmlReaderSubtree.ReadString());
                             break;
                         case UpdateManagerConstants.EnvironmentVariable:
-                            productRegistriesInfo.EnvironmentVariable = (SpecialFolders)xmlReaderSubtree.ReadElementContentAsInt();
+                            productRegistriesInfo.EnvironmentVariable = (SpecialFolders)XmlConvert.ToInt32(xmlReaderSubtree.ReadString());
                             break;
                         case UpdateManagerConstants.RelativeFilePath:
                             productRegistriesInfo.RelativeFilePath = xmlReaderSubtree.ReadString();

@@ -204,14 +204,14 @@ namespace Torlalor.UpdateManager.UpdateModel.Xml
                             update.Description = reader.ReadString();
                             break;
                         case UpdateManagerConstants.UpdateTypeNode:
-                            update.Type = (UpdateType)reader.ReadElementContentAsInt();
+                            update.Type = (UpdateType)XmlConvert.ToInt32(reader.ReadString());
                             if (update.Type == UpdateType.FileUpdateType || update.Type == UpdateType.INSITERulesType)
                             {
                                 update = new FileUpdate(update);
                             }
                             break;
                         case UpdateManagerConstants.OSCompatibilityNode:
-                            var targetOS = (OSInformation)reader.ReadElementContentAsInt();
+                            var targetOS = (OSInformation)XmlConvert.ToInt32(reader.ReadString());
                             update.IsOSCompatible = IsOSCompatible(targetOS);
                             break;
                         case UpdateManagerConstants.ExecutableUpdateNode:
@@ -303,12 +303,12 @@ namespace Torlalor.UpdateManager.UpdateModel.Xml
                             currentOS = OSInformation.Windows7;
                         }
                         else if (version.Minor == 2)
-                        {//Windows 8
-                            if (version.Build == 0)
+                        {//Windows 8, build 9200
+                            if (version.Build <= 9200)
                             {
                                 currentOS = OSInformation.Windows8;
                             }
-                            else if (version.Build > 0)
+                            else if (version.Build > 9200)
                             {
                                 currentOS = OSInformation.Windows8Dot1;
                             }

@@ -60,7 +60,7 @@ namespace Torlalor.UpdateManager.UpdateModel.Xml
                                         }
                                         else
                                         {
-                                            for (int i = 0; i < thisVersionSubStr.Length; i++)
+                                            for (int i = 0; i < thisVersionSubStr.Length && i < latestVersionSubStr.Length; i++)
                                             {
                                                 if (latestVersionSubStr[i] == thisVersionSubStr[i])
                                                 {
@@ -98,6 +98,7 @@ namespace Torlalor.UpdateManager.UpdateModel.Xml
         internal static List<UpdateXmlDefinition> GetUpdateDefinitions(string xmlFileContents)
         {
             bool xmlWasForThisUM = false;
+            Message = string.Empty;
 
             FindHighestUMVersion(xmlFileContents);
 
