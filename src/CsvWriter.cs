@@ -421,13 +421,17 @@ namespace Torlalor.UpdateManager
                 {
                     scope.Connect();
                     ObjectQuery os = new ObjectQuery("SELECT OSArchitecture FROM Win32_OperatingSystem");
-                    ManagementObjectSearcher searcher = new ManagementObjectSearcher(scope, os);
-                    ManagementObjectCollection results = searcher.Get();
-
-                    foreach (ManagementObject mob in results)
+                    using (ManagementObjectSearcher searcher = new ManagementObjectSearcher(scope, os))
+                    using (ManagementObjectCollection results = searcher.Get())
                     {
-                        if (mob != null)
-                            operatingSystem = mob["OSArchitecture"].ToString();
+                        foreach (ManagementObject mob in results)
+                        {
+                            using (mob)
+                            {
+                                if (mob != null)
+                                    operatingSystem = mob["OSArchitecture"].ToString();
+                            }
+                        }
                     }
                 }
             }

@@ -51,8 +51,8 @@ namespace Torlalor.UpdateManager
 
 			// Set the location
 			Rectangle workingArea = System.Windows.Forms.Screen.PrimaryScreen.WorkingArea;
-			int right = workingArea.Width;
-			int bottom = System.Windows.Forms.Screen.PrimaryScreen.WorkingArea.Height;
+			int right = workingArea.Right;
+			int bottom = System.Windows.Forms.Screen.PrimaryScreen.WorkingArea.Bottom;
 			this.Location = new Point(right - this.Size.Width, bottom - this.Size.Height);
 
 			// Start the fade-in
@@ -68,7 +68,7 @@ namespace Torlalor.UpdateManager
 			Point start = m_titleLabel.Location;
 			int startX = start.X;
 			int startY = m_titleLabel.Location.Y + m_titleLabel.Size.Height + 1;
-			e.Graphics.DrawLine(new Pen(SystemColors.ControlDark), new Point(startX, startY), new Point(startX + m_titleLabel.Size.Width, startY));
+			e.Graphics.DrawLine(SystemPens.ControlDark, new Point(startX, startY), new Point(startX + m_titleLabel.Size.Width, startY));
 
 			// Icon
 			if (_icon != null)
@@ -171,10 +171,12 @@ namespace Torlalor.UpdateManager
 
 		private void OnErrorLinkClicked(object sender, LinkLabelLinkClickedEventArgs e)
 		{
-			ErrorDialog dlg = new ErrorDialog( _errorNum, _errorDescription, _details, _icon);
-			dlg.StartPosition = FormStartPosition.CenterScreen;
+			using (ErrorDialog dlg = new ErrorDialog( _errorNum, _errorDescription, _details, _icon))
+			{
+				dlg.StartPosition = FormStartPosition.CenterScreen;
 
-			dlg.ShowDialog();
+				dlg.ShowDialog();
+			}
 		}
 
 

@@ -43,7 +43,6 @@ namespace Torlalor.UpdateManager
 
 		public void WriteInfo(string updateName, string productName, string productVersion, byte downloadStatus, byte installationStatus, string installationType, string updateDate, string source)
 		{
-			StreamWriter writer = null;
 			try
 			{
 				UpdateInfo info = new UpdateInfo();
@@ -134,7 +133,7 @@ namespace Torlalor.UpdateManager
 			}
 			catch (Exception exception)
 			{
-				if (null != writer) writer.Close();
+				if (null != streamWriter) streamWriter.Close();
 				Logger.DefaultInstance.TryLog(this, exception);
 			}
 		}

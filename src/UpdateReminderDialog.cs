@@ -41,7 +41,7 @@ namespace Torlalor.UpdateManager
         {
             get
             {
-                if (delayOptions == null)
+                if (delayOptions == null || !delayOptions.ContainsKey("1 " + Strings.Hour))
                 {
                     delayOptions = new System.Collections.Generic.Dictionary<string, TimeSpan>();
                     delayOptions.Add("1 " + Strings.Hour, TimeSpan.FromHours(1));
@@ -67,7 +67,8 @@ namespace Torlalor.UpdateManager
             this.ExitState = ReminderDialogExitState.Ignored;
             this.SelectedDelay = TimeSpan.FromHours(1);
 
-            this.Location = new System.Drawing.Point(Screen.PrimaryScreen.WorkingArea.Width - this.Size.Width, Screen.PrimaryScreen.WorkingArea.Height - this.Size.Height);
+            Strings.Culture = LocaleManager.CurrentCulture;
+            this.Location = new System.Drawing.Point(Screen.PrimaryScreen.WorkingArea.Right - this.Size.Width, Screen.PrimaryScreen.WorkingArea.Bottom - this.Size.Height);
             this.cboDelayAmount.Items.Clear();
             foreach (string key in DelayOptions.Keys)
                 this.cboDelayAmount.Items.Add(key);
@@ -75,7 +76,6 @@ namespace Torlalor.UpdateManager
 
             Logger.DefaultInstance.TryLog(this, LogMessages.GetLogMessage(LogMessages.UpdateReminderDialogCompletedLoading));
 
-            Strings.Culture = LocaleManager.CurrentCulture;
             this.lblMainTitle.Text = Strings.UpdateManagerTitle;
             this.lblUserMsg.Text = Strings.ReminderDialogMessage;
             this.linkLabelRemind.Text = Strings.RemindLinkText;
@@ -93,7 +93,7 @@ namespace Torlalor.UpdateManager
             base.OnPaint(e);
             int x1 = lblMainTitle.Location.X;
             int y1 = (lblMainTitle.Location.Y + lblMainTitle.Size.Height) + 1;
-            e.Graphics.DrawLine(new Pen(SystemColors.ControlDark), new Point(x1, y1), new Point(x1 + lblMainTitle.Size.Width, y1));
+            e.Graphics.DrawLine(SystemPens.ControlDark, new Point(x1, y1), new Point(x1 + lblMainTitle.Size.Width, y1));
         }
 
         private void fadeTimer_Tick(object sender, EventArgs e)

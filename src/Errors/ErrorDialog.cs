@@ -87,16 +87,18 @@ namespace Torlalor.UpdateManager.Errors
         [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
         public static DialogResult Show(IWin32Window owner, int errorNumber, string message, string details, Icon icon)
         {
-            ErrorDialog errorDialog = new ErrorDialog(errorNumber, message, details, icon);
-            if (owner == null)
+            using (ErrorDialog errorDialog = new ErrorDialog(errorNumber, message, details, icon))
             {
-                errorDialog.StartPosition = FormStartPosition.CenterScreen;
-                return errorDialog.ShowDialog();
-            }
-            else
-            {
-                errorDialog.StartPosition = FormStartPosition.CenterParent;
-                return errorDialog.ShowDialog(owner);
+                if (owner == null)
+                {
+                    errorDialog.StartPosition = FormStartPosition.CenterScreen;
+                    return errorDialog.ShowDialog();
+                }
+                else
+                {
+                    errorDialog.StartPosition = FormStartPosition.CenterParent;
+                    return errorDialog.ShowDialog(owner);
+                }
             }
         }
 

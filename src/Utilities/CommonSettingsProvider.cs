@@ -141,12 +141,12 @@ namespace Torlalor.UpdateManager.Utilities
             settingNode = this.Document.SelectSingleNode( "//configuration/" + value.Name ) as XmlElement;
             if ( settingNode != null )
             {
-                settingNode.InnerText = value.SerializedValue.ToString();
+                settingNode.InnerText = Convert.ToString( value.SerializedValue );
             }
             else
             {
                 settingNode = this.Document.CreateElement( value.Name );
-                settingNode.InnerText = value.SerializedValue.ToString();
+                settingNode.InnerText = Convert.ToString( value.SerializedValue );
                 this.Document.SelectSingleNode( "//configuration" ).AppendChild( settingNode );
             }
         }

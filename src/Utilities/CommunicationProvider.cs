@@ -246,7 +246,7 @@ namespace Torlalor.UpdateManager.Utilities
                 else if (webException.Status == WebExceptionStatus.NameResolutionFailure)
                 {
                     //Not found - proxy
-                    if (webException.Message.Contains(Proxy.Address))
+                    if (Proxy.Address.Length > 0 && webException.Message.Contains(Proxy.Address))
                     {
                         Logger.DefaultInstance.TryLog(null, LogMessages.GetLogMessage("EXCEPTION: A name resolution for the proxy could not be performed."));
                         Logger.DefaultInstance.TryLog(null, webException);
@@ -276,6 +276,7 @@ namespace Torlalor.UpdateManager.Utilities
                 else if (webException.Response != null)
                 {
                     HttpStatusCode statusCode = ((HttpWebResponse)webException.Response).StatusCode;
+                    webException.Response.Close();
 
                     switch (statusCode)
                     {

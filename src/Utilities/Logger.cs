@@ -370,6 +370,16 @@ namespace Torlalor.UpdateManager.Utilities
                         System.Diagnostics.TextWriterTraceListener traceLogFile = new System.Diagnostics.TextWriterTraceListener(logFile);
                         this.defaultFileStream = logFile;
                         System.Diagnostics.Trace.Listeners.Add(traceLogFile);
+
+                        if (loggerSettings.LogToDebugger)
+                        {
+                            System.Diagnostics.Trace.Listeners.Add(new System.Diagnostics.DefaultTraceListener());
+                        }
+
+                        if (loggerSettings.LogToConsole)
+                        {
+                            System.Diagnostics.Trace.Listeners.Add(new System.Diagnostics.ConsoleTraceListener());
+                        }
                     }
                 }
             }

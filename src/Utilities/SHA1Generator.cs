@@ -52,7 +52,7 @@ namespace Torlalor.UpdateManager.Utilities
         /// </summary>
         /// <param name="fileName">Path of the file that was downloaded.</param>
         /// <returns>
-        /// Hash value for the given file.
+        /// Hash value for the given file, or null if the file cannot be read.
         /// </returns>
         [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
         public string GenerateSHA1Hash(string fileName)
@@ -73,57 +73,57 @@ namespace Torlalor.UpdateManager.Utilities
                 catch (ArgumentOutOfRangeException ex)
                 {
                     Logger.DefaultInstance.TryLog(this, ex);
-                    return ex.ToString();
+                    return null;
                 }
                 catch (ArgumentNullException ex)
                 {
                     Logger.DefaultInstance.TryLog(this, ex);
-                    return ex.ToString();
+                    return null;
                 }
                 catch (ArgumentException ex)
                 {
                     Logger.DefaultInstance.TryLog(this, ex);
-                    return ex.ToString();
+                    return null;
                 }
                 catch (PathTooLongException ex)
                 {
                     Logger.DefaultInstance.TryLog(this, ex);
-                    return ex.ToString();
+                    return null;
                 }
                 catch (DirectoryNotFoundException ex)
                 {
                     Logger.DefaultInstance.TryLog(this, ex);
-                    return ex.ToString();
+                    return null;
                 }
                 catch (UnauthorizedAccessException ex)
                 {
                     Logger.DefaultInstance.TryLog(this, ex);
-                    return ex.ToString();
+                    return null;
                 }
                 catch (FileNotFoundException ex)
                 {
                     Logger.DefaultInstance.TryLog(this, ex);
-                    return ex.ToString();
+                    return null;
                 }
                 catch (NotSupportedException ex)
                 {
                     Logger.DefaultInstance.TryLog(this, ex);
-                    return ex.ToString();
+                    return null;
                 }
                 catch (IOException ex)
                 {
                     Logger.DefaultInstance.TryLog(this, ex);
-                    return ex.ToString();
+                    return null;
                 }
                 catch (ObjectDisposedException ex)
                 {
                     Logger.DefaultInstance.TryLog(this, ex);
-                    return ex.ToString();
+                    return null;
                 }
                 catch (Exception ex)
                 {
                     Logger.DefaultInstance.TryLog(this, ex);
-                    return ex.ToString();
+                    return null;
                 }
                 finally
                 {
@@ -181,7 +181,7 @@ namespace Torlalor.UpdateManager.Utilities
         /// </summary>
         /// <param name="fileName">Path of the file that was downloaded.</param>
         /// <returns>
-        /// Hash value for the given file.
+        /// Hash value for the given file, or null if the file cannot be read.
         /// </returns>
         [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
         public string GenerateSHA2Hash(string fileName)
@@ -202,57 +202,57 @@ namespace Torlalor.UpdateManager.Utilities
                 catch (ArgumentOutOfRangeException ex)
                 {
                     Logger.DefaultInstance.TryLog(this, ex);
-                    return ex.ToString();
+                    return null;
                 }
                 catch (ArgumentNullException ex)
                 {
                     Logger.DefaultInstance.TryLog(this, ex);
-                    return ex.ToString();
+                    return null;
                 }
                 catch (ArgumentException ex)
                 {
                     Logger.DefaultInstance.TryLog(this, ex);
-                    return ex.ToString();
+                    return null;
                 }
                 catch (PathTooLongException ex)
                 {
                     Logger.DefaultInstance.TryLog(this, ex);
-                    return ex.ToString();
+                    return null;
                 }
                 catch (DirectoryNotFoundException ex)
                 {
                     Logger.DefaultInstance.TryLog(this, ex);
-                    return ex.ToString();
+                    return null;
                 }
                 catch (UnauthorizedAccessException ex)
                 {
                     Logger.DefaultInstance.TryLog(this, ex);
-                    return ex.ToString();
+                    return null;
                 }
                 catch (FileNotFoundException ex)
                 {
                     Logger.DefaultInstance.TryLog(this, ex);
-                    return ex.ToString();
+                    return null;
                 }
                 catch (NotSupportedException ex)
                 {
                     Logger.DefaultInstance.TryLog(this, ex);
-                    return ex.ToString();
+                    return null;
                 }
                 catch (IOException ex)
                 {
                     Logger.DefaultInstance.TryLog(this, ex);
-                    return ex.ToString();
+                    return null;
                 }
                 catch (ObjectDisposedException ex)
                 {
                     Logger.DefaultInstance.TryLog(this, ex);
-                    return ex.ToString();
+                    return null;
                 }
                 catch (Exception ex)
                 {
                     Logger.DefaultInstance.TryLog(this, ex);
-                    return ex.ToString();
+                    return null;
                 }
                 finally
                 {

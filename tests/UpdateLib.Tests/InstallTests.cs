@@ -189,8 +189,8 @@ namespace UpdateLib.Tests
             Assert.Equal("A9993E364706816ABA3E25717850C26C9CD0D89D", SHA1Generator.DefaultInstance.GenerateSHA1Hash(file));
             Assert.StartsWith("DDAF35A193617ABACC417349AE204131", SHA2Generator.DefaultInstance.GenerateSHA2Hash(file));
             Assert.Null(MD5Generator.DefaultInstance.GenerateMD5Hash(missing));
-            Assert.Contains("FileNotFoundException", SHA1Generator.DefaultInstance.GenerateSHA1Hash(missing));
-            Assert.Contains("FileNotFoundException", SHA2Generator.DefaultInstance.GenerateSHA2Hash(missing));
+            Assert.Null(SHA1Generator.DefaultInstance.GenerateSHA1Hash(missing));
+            Assert.Null(SHA2Generator.DefaultInstance.GenerateSHA2Hash(missing));
         }
 
         private static Update WithFile(string md5)

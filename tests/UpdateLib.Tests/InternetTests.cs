@@ -168,9 +168,12 @@ namespace UpdateLib.Tests
 
             var notFound = Assert.Throws<WebErrorException>(() => CommunicationProvider.GetWebResponse(server.Url + "missing.bin"));
             var refused = Assert.Throws<WebErrorException>(() => CommunicationProvider.GetWebResponse(refusedUrl));
+            CommunicationProvider.Proxy = new ProxyInfo("", "", "", ProxyInfo.NoPortDefined);
+            var unresolved = Assert.Throws<WebErrorException>(() => CommunicationProvider.GetWebResponse("http://updates.invalid/data.bin"));
 
             Assert.Equal((int)ModelErrors.FileNotFound, notFound.ErrorNumber);
             Assert.Equal((int)ModelErrors.WebsiteDownOrUnreachable, refused.ErrorNumber);
+            Assert.Equal((int)ModelErrors.ErrorCreatingWebResponse, unresolved.ErrorNumber);
         }
 
         [Fact]

@@ -67,6 +67,14 @@ namespace UpdateLib.Tests
             Assert.Equal(15, reloaded.Interval);
             Assert.Equal("CD", reloaded.Source);
             Assert.Equal("15", new XmlDocument { InnerXml = File.ReadAllText(FileSettingsProvider.File) }.SelectSingleNode("//configuration/Interval").InnerText);
+
+            var provider = new FileSettingsProvider();
+            provider.Initialize(null, null);
+            var values = new SettingsPropertyValueCollection();
+            values.Add(new SettingsPropertyValue(new SettingsProperty("Source")) { SerializedValue = null });
+            values.Add(new SettingsPropertyValue(new SettingsProperty("Interval")) { SerializedValue = "30" });
+            provider.SetPropertyValues(new SettingsContext(), values);
+            Assert.Equal("30", new XmlDocument { InnerXml = File.ReadAllText(FileSettingsProvider.File) }.SelectSingleNode("//configuration/Interval").InnerText);
         }
 
         private sealed class Converter : CommonSettingsConverter
