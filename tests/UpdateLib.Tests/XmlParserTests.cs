@@ -119,6 +119,7 @@ namespace UpdateLib.Tests
             Assert.Equal("Three", Assert.Single(UpdateDefinitionsXmlParser.GetUpdateDefinitions(Sections("1.0.0", "Three", "3.*", "New"))).ProductName);
             Assert.Equal("", UpdateProvider.Message);
             Assert.Equal("Two", Assert.Single(UpdateDefinitionsXmlParser.GetUpdateDefinitions(Sections("2.0", "Two", "2.0.0.0", "Four"))).ProductName);
+            Assert.Equal("OneZero", Assert.Single(UpdateDefinitionsXmlParser.GetUpdateDefinitions(Sections("1.0", "OneZero", "3.*", "New"))).ProductName);
         }
 
         private static string Sections(params string[] versionsAndProducts)

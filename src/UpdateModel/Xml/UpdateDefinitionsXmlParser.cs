@@ -283,7 +283,7 @@ namespace Torlalor.UpdateManager.UpdateModel.Xml
                 if (runningVersion.Major.ToString(CultureInfo.InvariantCulture) == stringValues[0])
                 {
                     // check for any minor version
-                    if (stringValues[1] == "*")
+                    if (stringValues.Length < 2 || stringValues[1] == "*")
                     {
                         result = true;
                     }
@@ -291,7 +291,7 @@ namespace Torlalor.UpdateManager.UpdateModel.Xml
                     else if (runningVersion.Minor.ToString(CultureInfo.InvariantCulture) == stringValues[1])
                     {
                         // check for any build
-                        if (stringValues[2] == "*")
+                        if (stringValues.Length < 3 || stringValues[2] == "*")
                         {
                             result = true;
                         }
