@@ -288,7 +288,7 @@ namespace Torlalor.UpdateManager.UpdateModel
 
             if (!string.IsNullOrEmpty(u.TargetProductVersion))
             {
-                if (u.TargetProductUpdateApplies(u.TargetProductVersion, version.ToString()))
+                if (u.TargetProductUpdateApplies(u.TargetProductVersion, version.Version))
                 {
                     retVal = true;
                 }

@@ -236,7 +236,7 @@ namespace UpdateLib.Tests
             var fis = new MetadataFileUpdate(INSITEUpdate(UpdateType.FISType)) { Name = "fis.dat", CreatedDate = new DateTime(2099, 1, 1) };
             fis.PrimaryFile = new FileInformation { FileName = "fis.dat" };
             var script = new ExecutableUpdate(INSITEUpdate(UpdateType.InstallScriptUpdate, "8.1.*")) { InstallArguments = "/l%LANGUAGE% /f2%SETUPLOG%" };
-            var patched = new FileUpdate(INSITEUpdate(UpdateType.FileUpdateType)) { PrimaryFile = new FileInformation { FileName = "patched.dat", Size = 5, MD5Hash = HashOf("12345") } };
+            var patched = new FileUpdate(INSITEUpdate(UpdateType.FileUpdateType, "8.1.*")) { PrimaryFile = new FileInformation { FileName = "patched.dat", Size = 5, MD5Hash = HashOf("12345") } };
             var msi = new ExecutableUpdate(INSITEUpdate(UpdateType.MsiBasedUpdate, "8.1.*")) { InstallArguments = "TRANSFORMS=:%LANGUAGE%.mst" };
             string msiArguments = " /l*v \"" + UpdateManagerConstants.DownloadDirectory + UpdateManagerConstants.ProductSetupLogFilename + "\" TRANSFORMS=:1033.mst";
 
