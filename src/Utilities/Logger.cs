@@ -278,7 +278,7 @@ namespace Torlalor.UpdateManager.Utilities
                             }
 
                             System.IO.FileStream logFile = new System.IO.FileStream(logFilenameWithPath, (loggerSettings.Append ? System.IO.FileMode.Append : System.IO.FileMode.Create), System.IO.FileAccess.Write, System.IO.FileShare.Read);
-                            System.Diagnostics.TextWriterTraceListener traceLogFile = new System.Diagnostics.TextWriterTraceListener(logFile);
+                            System.Diagnostics.TextWriterTraceListener traceLogFile = new System.Diagnostics.TextWriterTraceListener(logFile, LogFilename);
                             defaultFileStream = logFile;
                             System.Diagnostics.Trace.Listeners.Add(traceLogFile);
                         }
@@ -359,7 +359,7 @@ namespace Torlalor.UpdateManager.Utilities
                     if (this.defaultFileStream != null && this.defaultFileStream.Length > (10 * 1024 * 1024))
                     {
                        
-                        System.Diagnostics.Trace.Listeners.Clear();
+                        System.Diagnostics.Trace.Listeners.Remove(LogFilename);
                         this.defaultFileStream.Close();
                         if (!string.IsNullOrEmpty(this.logFilenameWithPath))
                         {
@@ -367,19 +367,9 @@ namespace Torlalor.UpdateManager.Utilities
                         }
 
                         System.IO.FileStream logFile = new System.IO.FileStream(this.logFilenameWithPath, (loggerSettings.Append ? System.IO.FileMode.Append : System.IO.FileMode.Create), System.IO.FileAccess.Write, System.IO.FileShare.Read);
-                        System.Diagnostics.TextWriterTraceListener traceLogFile = new System.Diagnostics.TextWriterTraceListener(logFile);
+                        System.Diagnostics.TextWriterTraceListener traceLogFile = new System.Diagnostics.TextWriterTraceListener(logFile, LogFilename);
                         this.defaultFileStream = logFile;
                         System.Diagnostics.Trace.Listeners.Add(traceLogFile);
-
-                        if (loggerSettings.LogToDebugger)
-                        {
-                            System.Diagnostics.Trace.Listeners.Add(new System.Diagnostics.DefaultTraceListener());
-                        }
-
-                        if (loggerSettings.LogToConsole)
-                        {
-                            System.Diagnostics.Trace.Listeners.Add(new System.Diagnostics.ConsoleTraceListener());
-                        }
                     }
                 }
             }
